@@ -47,6 +47,7 @@ namespace TorriTor
         internal const string SetBacklashCompensationEnabled        = "SCBE";
         internal const string SetLEDBrightness                      = "SCLB";
         internal const string SetCurrentPosition                    = "SCCP";
+        internal const string SetHomeOnStart                        = "SCHS";
         /// <summary>
         /// WiFi settings set with these are held as pending until PushPendingWiFiSettings is sent.
         /// </summary>

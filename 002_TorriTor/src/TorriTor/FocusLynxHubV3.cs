@@ -394,8 +394,8 @@ namespace TorriTor
             // An empty or missing setting means USB. A saved value that is not a ConnectionMethods
             // name makes Enum.Parse throw from the constructor.
             connectionMethod = string.IsNullOrEmpty(savedConnMeth)
-                ? ConnectionMethods.USB
-                : (ConnectionMethods) Enum.Parse(typeof(ConnectionMethods), savedConnMeth ?? ConnectionMethods.USB.ToString());
+                ? ConnectionMethods.Serial
+                : (ConnectionMethods) Enum.Parse(typeof(ConnectionMethods), savedConnMeth ?? ConnectionMethods.Serial.ToString());
 
             // The focusers are created before the communicator so their parse handlers can be
             // attached in SetupFocuserCommunicator.
@@ -473,15 +473,15 @@ namespace TorriTor
             // Instantiate the new communicator object
             switch (ConnectionMethod)
             {
-                case ConnectionMethods.ETHERNET:
+                case ConnectionMethods.WiredEthernet:
                     var savedPort = pWiredEthPort;
                     focuserCommunicator = new EthernetCommunicatorAsync(savedIP, savedPort, Logger);
                     break;
-                case ConnectionMethods.WIFI:
+                case ConnectionMethods.WiFi:
                     var savedWiFiPort = pWiFiEthPort;
                     focuserCommunicator = new EthernetCommunicatorAsync(savedIP, savedWiFiPort, Logger);
                     break;
-                case ConnectionMethods.USB:
+                case ConnectionMethods.Serial:
                 default:
                     focuserCommunicator = new SerialCommunicatorAsync(ConnectionString, Logger);
                     break;
@@ -572,7 +572,7 @@ namespace TorriTor
 
         private void ParseHubInfo(object sender, EventArgs e)
         {
-            Logger.LogMessage("Parsing HubInfo data", LogEventLevel.Trace);
+            Logger.LogMessage("Parsing HubInfo data", LogEventLevel.Verbose);
 
             List<string> lines = ((FocuserDataReceivedEventArgs) e).ReceivedLines;
             LastHubInfo = new HubInfo(lines);
@@ -863,7 +863,7 @@ namespace TorriTor
                 // After a failed USB handshake, the same port is probed for the older TCF-S
                 // protocol to give a more specific error. The communicator is disconnected first
                 // so the port is free to open.
-                if (ConnectionMethod == ConnectionMethods.USB && TestTCFS(SettingsStorage.GetSetting(pCOMPortName) ?? "COM1"))
+                if (ConnectionMethod == ConnectionMethods.Serial && TestTCFS(SettingsStorage.GetSetting(pCOMPortName) ?? "COM1"))
                 {
                     throw new Exception("TCF-S Classic focuser detected. You will need the TCF-S Driver to control it.");
                 }
@@ -1010,7 +1010,7 @@ namespace TorriTor
 
             //Alpaca 1.5 reveals that drivers should just throw not connected exceptions forever without error if the USB cable is removed, instead of trying to fix it.
 
-            if (ConnectionMethod == ConnectionMethods.USB)
+            if (ConnectionMethod == ConnectionMethods.Serial)
             {
                 Logger.LogMessage($"Connection Dropped for device {HubID}, not retrying for serial connection", LogEventLevel.Fatal);
                 return;
@@ -1629,7 +1629,7 @@ namespace TorriTor
             }
         }
 
-        public List<PortData> AvailibleSerialPorts => PortUtils.PortManagement.GetPorts();
+        public List<PortData> AvailibleSerialPorts => Jalrobex.FocusLynx.PortUtils.PortManagement.GetPorts();
 
         public List<string> AvailibleEthernetIPs
         {

@@ -56,7 +56,7 @@ namespace Jalrobex.FocusLynx
     public class ThirdLynx : IHubFeatures
     {
 
-        public Controllers Controller { get; } = Controllers.TL;
+        public Controllers Controller { get; } = Controllers.ThirdLynx;
 
         public bool SupportsWiFi { get; }
         public bool SupportsEthernet { get; }

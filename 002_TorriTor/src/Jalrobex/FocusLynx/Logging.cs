@@ -22,7 +22,7 @@ namespace Jalrobex.FocusLynx
 
         public static void LogError(string error)
         {
-            Logger?.LogMessage(error, LogEventLevel.ERROR);
+            Logger?.LogMessage(error, LogEventLevel.Error);
         }
     }
 }

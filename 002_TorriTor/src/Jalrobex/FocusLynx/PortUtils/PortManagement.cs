@@ -181,7 +181,7 @@ namespace Jalrobex.FocusLynx.PortUtils
                                         }
                                         catch (Exception ex)
                                         {
-                                            Logging.Logger.LogMessage(ex.Message, LogEventLevel.WARN);
+                                            Logging.Logger.LogMessage(ex.Message, LogEventLevel.Warning);
                                         }
                                     }
 
@@ -193,7 +193,7 @@ namespace Jalrobex.FocusLynx.PortUtils
                                         }
                                         catch (Exception ex)
                                         {
-                                            Logging.Logger.LogMessage(ex.Message, LogEventLevel.WARN);
+                                            Logging.Logger.LogMessage(ex.Message, LogEventLevel.Warning);
                                         }
                                     }
 
@@ -205,7 +205,7 @@ namespace Jalrobex.FocusLynx.PortUtils
                                         }
                                         catch (Exception ex)
                                         {
-                                            Logging.Logger.LogMessage(ex.Message, LogEventLevel.WARN);
+                                            Logging.Logger.LogMessage(ex.Message, LogEventLevel.Warning);
                                         }
                                     }
 

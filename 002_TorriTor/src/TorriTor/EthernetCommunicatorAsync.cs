@@ -41,9 +41,8 @@ namespace TorriTor
 			};
 			this.Logger.LogMessage("Attempting to endpoint: IP Address: " + EthernetEndPoint.Address?.ToString() + " and port: " + EthernetEndPoint.Port.ToString(), LogEventLevel.Verbose);
 			this.mySocket.BeginConnect(this.EthernetEndPoint, new AsyncCallback(ConnectCallback), new object());
-			// LocalEndPoint is read right after BeginConnect; it can still be unbound, which would
-			// make this logging line throw.
-			this.Logger.LogMessage("Attempting to connect from IP Address: " + IPAddress.Parse(((IPEndPoint)this.mySocket.LocalEndPoint).Address.ToString())?.ToString() + " and port: " + ((IPEndPoint)this.mySocket.LocalEndPoint).Port.ToString(), LogEventLevel.Verbose);
+			// LocalEndPoint can still be unbound right after BeginConnect, so it is logged as it is.
+			this.Logger.LogMessage("Attempting to connect from: " + this.mySocket.LocalEndPoint, LogEventLevel.Verbose);
 
 			// Waits at most 5000 ms for the callback; the Connected check below decides success,
 			// not the wait result.

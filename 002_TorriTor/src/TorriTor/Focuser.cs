@@ -181,6 +181,7 @@ namespace TorriTor
         {
             Send(CommandStrings.ResetSettings, "", CmdResponseOptions.SET, "resetting to defaults");
             Request(CommandStrings.GetConfiguration, ConfigReceivedEvent);
+            Request(CommandStrings.GetStatus, StatusReceivedEvent);
             Request(CommandStrings.GetTemperatureCompensationReport, TempCompReceivedEvent);
         }
 

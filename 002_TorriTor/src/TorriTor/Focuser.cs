@@ -35,39 +35,19 @@ namespace TorriTor
 
         #region Parsing
 
-        internal void ParseConfigData(object sender, EventArgs e)
+        internal void ParseConfigData(object sender, EventArgs e) => Parse(e, lines => LastFocuserConfig = new FocuserConfig(lines), ConfigReceivedEvent);
+
+        internal void ParseStatusData(object sender, EventArgs e) => Parse(e, lines => LastFocuserStatus = new FocuserStatus(lines), StatusReceivedEvent);
+
+        internal void ParseTempCompData(object sender, EventArgs e) => Parse(e, lines => LastFocuserTempComp = new FocuserTempComp(lines), TempCompReceivedEvent);
+
+        private static void Parse(EventArgs e, Action<List<string>> build, AutoResetEvent received)
         {
             // Runs on the receive thread, so a bad report is logged and never thrown.
             try
             {
-                LastFocuserConfig = new FocuserConfig(((FocuserDataReceivedEventArgs)e).ReceivedLines);
-                ConfigReceivedEvent.Set();
-            }
-            catch (Exception ex)
-            {
-                Logger.LogMessage(ex);
-            }
-        }
-
-        internal void ParseStatusData(object sender, EventArgs e)
-        {
-            try
-            {
-                LastFocuserStatus = new FocuserStatus(((FocuserDataReceivedEventArgs)e).ReceivedLines);
-                StatusReceivedEvent.Set();
-            }
-            catch (Exception ex)
-            {
-                Logger.LogMessage(ex);
-            }
-        }
-
-        internal void ParseTempCompData(object sender, EventArgs e)
-        {
-            try
-            {
-                LastFocuserTempComp = new FocuserTempComp(((FocuserDataReceivedEventArgs)e).ReceivedLines);
-                TempCompReceivedEvent.Set();
+                build(((FocuserDataReceivedEventArgs)e).ReceivedLines);
+                received.Set();
             }
             catch (Exception ex)
             {

@@ -1,5 +1,4 @@
-using ASCOM.Alpaca.Interfaces;
-using Jalrobex.FocusLynx;
+using Jalrobex.FocuserManager;
 using Jalrobex.Interfaces;
 using System;
 using System.Collections.Generic;
@@ -24,7 +23,7 @@ namespace FocusLynx.Alpaca.Controllers
         /// </summary>
         static DeviceManager()
         {
-            GetFocuser = HubStorage.GetFocuser;
+            GetFocuser = DeviceInstanceManager.GetFocuser;
             GetLocation = () => "Computer Server";
             PreventDisconnects = () => false;
             PreventDispose = () => false;

@@ -1,8 +1,8 @@
-using ASCOM.Alpaca.Discovery;
 using ASCOM.Common.Alpaca;
 
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using Route = Microsoft.AspNetCore.Mvc.RouteAttribute;
 
 using Jalrobex.FocuserManager;
 

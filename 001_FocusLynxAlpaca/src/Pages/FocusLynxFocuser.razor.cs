@@ -274,7 +274,7 @@ namespace FocusLynx.Alpaca.Pages
         {
             // FocuserID / 2 is the hub index, so an ID whose hub is not registered sends the user
             // to focuser 0 with an error toast.
-            if (!Jalrobex.FocusLynx.HubStorage.Hubs.ContainsKey(FocuserID/2))
+            if (!Jalrobex.FocuserManager.DeviceInstanceManager.Hubs.ContainsKey(FocuserID/2))
             {
                 DisplayError("Unknown focuser requested, redirecting to default");
                 NavigationManager.NavigateTo("/focuslynxfocuser/" + (0).ToString(), false);
@@ -319,7 +319,7 @@ namespace FocusLynx.Alpaca.Pages
         {
             get
             {
-                return Jalrobex.FocusLynx.HubStorage.GetFocuserOrDefault(FocuserID);
+                return Jalrobex.FocuserManager.DeviceInstanceManager.GetFocuserOrDefault(FocuserID) as TorriTor.Focuser;
             }
         }
 
@@ -529,10 +529,10 @@ namespace FocusLynx.Alpaca.Pages
                     // write because the value is unchanged.
                     TemperatureComp = Focuser.TempComp;
                     // Each connect resets the relative and absolute move amounts to 100 and the
-                    // sync position to mid-travel, for example MaxPosition 60000 gives 30000.
+                    // sync position to mid-travel, for example MaxStep 60000 gives 30000.
                     RelMoveAmount = 100;
                     MoveAmount = 100;
-                    SyncPosition = Focuser.MaxPosition / 2;
+                    SyncPosition = Focuser.MaxStep / 2;
                     // The menu is told to refresh only after a successful connect, since the hub's
                     // connection state has changed.
                     menuRefresh.Changed();

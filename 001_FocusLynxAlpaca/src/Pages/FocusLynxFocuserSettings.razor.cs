@@ -23,7 +23,7 @@ namespace FocusLynx.Alpaca.Pages
         /// The focuser is looked up again on every access, so each property below reads the current
         /// stored entry for FocuserID rather than a copy taken at load time.
         /// </summary>
-        private TorriTor.Focuser Focuser => HubStorage.GetFocuserOrDefault(FocuserID);
+        private TorriTor.Focuser Focuser => Jalrobex.FocuserManager.DeviceInstanceManager.GetFocuserOrDefault(FocuserID) as TorriTor.Focuser;
 
         [Inject] private NavigationManager NavigationManager { get; set; }
         [Inject] private IToastService toastService { get; set; }
@@ -449,7 +449,7 @@ namespace FocusLynx.Alpaca.Pages
         /// </summary>
         protected override void OnAfterRender(bool firstRender)
         {
-            if (!HubStorage.Hubs.ContainsKey(FocuserID / 2))
+            if (!Jalrobex.FocuserManager.DeviceInstanceManager.Hubs.ContainsKey(FocuserID / 2))
             {
                 DisplayError("Unknown focuser requested, redirecting to default");
                 NavigationManager.NavigateTo($"/focuslynxhub/{0}");
@@ -652,21 +652,21 @@ namespace FocusLynx.Alpaca.Pages
         }
 
         /// <summary>
-        /// The toasts pass an empty heading, so only the message is shown.
+        /// The toasts show the message alone, with no heading.
         /// </summary>
         private void DisplayError(string message)
         {
-            toastService.ShowError(message, "");
+            toastService.ShowError(message);
         }
 
         private void DisplayWarning(string message)
         {
-            toastService.ShowWarning(message, "");
+            toastService.ShowWarning(message);
         }
 
         private void DisplaySuccess(string message)
         {
-            toastService.ShowSuccess(message, "");
+            toastService.ShowSuccess(message);
         }
 
         #endregion Private

@@ -399,16 +399,15 @@ namespace FocusLynx.Alpaca.Pages
                 return ConnectionMethod == ConnectionMethods.Serial;
             }
             // Any change event sets this method, whatever value is bound, so unticking a box still
-            // selects it. The list that gets preset is the WiFi one, not the serial one. Saved
-            // addresses win; otherwise the first entry is used, and an empty list leaves the value
-            // as it was.
+            // selects it. The serial port list is preset: the hub's COM port wins; otherwise the
+            // first entry is used, and an empty list leaves the value as it was.
             set
             {
                 ConnectionMethod = ConnectionMethods.Serial;
-                if (WiFiIPs.Contains(Hub.SavedIPAddress))
-                    SelectedWiFi = Hub.SavedIPAddress;
-                else if (WiFiIPs.Length >= 1)
-                    SelectedWiFi = WiFiIPs[0];
+                if (ComPorts.Contains(Hub.COMPortName))
+                    SelectedComPorts = Hub.COMPortName;
+                else if (ComPorts.Length >= 1)
+                    SelectedComPorts = ComPorts[0];
             }
         }
 
@@ -416,13 +415,13 @@ namespace FocusLynx.Alpaca.Pages
         {
             get
             {
-                return ConnectionMethod == ConnectionMethods.Ethernet;
+                return ConnectionMethod == ConnectionMethods.WiredEthernet;
             }
             // The saved address is kept if Ethernet offers it; otherwise the first Ethernet
             // address is used.
             set
             {
-                ConnectionMethod = ConnectionMethods.Ethernet;
+                ConnectionMethod = ConnectionMethods.WiredEthernet;
                 if (EthernetIPs.Contains(Hub.SavedIPAddress))
                     SelectedEthernet = Hub.SavedIPAddress;
                 else if (EthernetIPs.Length >= 1)
@@ -437,15 +436,15 @@ namespace FocusLynx.Alpaca.Pages
                 return ConnectionMethod == ConnectionMethods.WiFi;
             }
 
-            // This presets the serial port, not a WiFi address: the hub's COM port if it is
-            // listed, otherwise the first port.
+            // This presets the WiFi address: the saved address if it is listed, otherwise the
+            // first address.
             set
             {
                 ConnectionMethod = ConnectionMethods.WiFi;
-                if (ComPorts.Contains(Hub.COMPortName))
-                    SelectedComPorts = Hub.COMPortName;
-                else if (ComPorts.Length >= 1)
-                    SelectedComPorts = ComPorts[0];
+                if (WiFiIPs.Contains(Hub.SavedIPAddress))
+                    SelectedWiFi = Hub.SavedIPAddress;
+                else if (WiFiIPs.Length >= 1)
+                    SelectedWiFi = WiFiIPs[0];
             }
         }
 
@@ -678,7 +677,7 @@ namespace FocusLynx.Alpaca.Pages
         /// </summary>
         protected override void OnAfterRender(bool firstRender)
         {
-            if (HubStorage.Hubs.ContainsKey(HubID) == false)
+            if (Jalrobex.FocuserManager.DeviceInstanceManager.Hubs.ContainsKey(HubID) == false)
             {
                 // Requested hub doesn't exist, redirect to a sane location.
                 DisplayError("Unknown Hub Requested, redirecting to default");
@@ -738,7 +737,7 @@ namespace FocusLynx.Alpaca.Pages
         {
             // Ports are sorted so that the dropdown order and the fallback to the first entry stay
             // the same from one render to the next.
-            get { return Hub.AvailibleSerialPorts.OrderBy(o => o).ToArray(); }
+            get { return Hub.AvailibleSerialPorts.Select(p => p.Port).OrderBy(o => o).ToArray(); }
         }
 
         public string[] EthernetIPs
@@ -751,13 +750,13 @@ namespace FocusLynx.Alpaca.Pages
             get { return Hub.AvailibleWiFiIPs.ToArray(); }
         }
 
-        private HubRev3 Hub
+        private Jalrobex.Interfaces.IDeviceHub Hub
         {
             get
             {
                 // Returns null when no hub is stored under HubID, so every member that reads Hub
                 // depends on the id existing.
-                return HubStorage.Hubs.GetValueOrDefault(HubID);
+                return Jalrobex.FocuserManager.DeviceInstanceManager.Hubs.GetValueOrDefault(HubID);
             }
         }
 
@@ -786,7 +785,7 @@ namespace FocusLynx.Alpaca.Pages
                     Hub.SavedIPAddress = SelectedWiFi;
                 }
             }
-            else if (ConnectionMethod == ConnectionMethods.Ethernet)
+            else if (ConnectionMethod == ConnectionMethods.WiredEthernet)
             {
                 if (SelectedEthernet != string.Empty && SelectedEthernet != null)
                 {

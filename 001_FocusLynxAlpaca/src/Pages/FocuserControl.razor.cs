@@ -17,7 +17,6 @@ namespace FocusLynx.Alpaca.Pages
 {
     [Route("/focuser")]
     [Route("/focuser/{FocuserID:int}")]
-    [Route("/")]
     public class FocuserControl : ComponentBase, IDisposable
     {
         protected override void BuildRenderTree(RenderTreeBuilder builder)

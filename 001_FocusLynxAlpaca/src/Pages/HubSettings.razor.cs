@@ -10,7 +10,10 @@ using System;
 using Microsoft.Extensions.Configuration;
 using Jalrobex.Interfaces;
 using System.Net.NetworkInformation;
+using System.Linq;
+using System.Threading;
 using Jalrobex.FocusLynx;
+using TorriTor;
 
 namespace FocusLynx.Alpaca.Pages
 {
@@ -335,26 +338,26 @@ namespace FocusLynx.Alpaca.Pages
             get { return ConnectionMethod == ConnectionMethods.Serial; }
             // The value written by the checkbox is ignored: any change, even unticking, selects
             // this method. Only one of the three getters is ever true, which makes the checkboxes
-            // act like radio buttons. Here the serial setter re-selects a WiFi address rather than
-            // a COM port.
+            // act like radio buttons. The serial setter re-selects the hub's COM port, or the
+            // first port listed.
             set {
                 ConnectionMethod = ConnectionMethods.Serial;
-                if (WiFiIPs.Contains(Hub.SavedIPAddress))
+                if (ComPorts.Any(p => p.Port == Hub.COMPortName))
                 {
-                    SelectedWiFi = (Hub.SavedIPAddress);
+                    SelectedComPorts = Hub.COMPortName;
                 }
-                else if (WiFiIPs.Length > 0)
+                else if (ComPorts.Any())
                 {
-                    SelectedWiFi = WiFiIPs[0];
+                    SelectedComPorts = ComPorts[0].Port;
                 }
             }
         }
         // Settings related to connecting using the Ethernet IP method
         public bool Ethernet
         {
-            get { return ConnectionMethod == ConnectionMethods.EthernetIP; }
+            get { return ConnectionMethod == ConnectionMethods.WiredEthernet; }
             set {
-                ConnectionMethod = ConnectionMethods.EthernetIP;
+                ConnectionMethod = ConnectionMethods.WiredEthernet;
                 if (EthernetIPs.Contains(Hub.SavedIPAddress))
                 {
                     SelectedEthernet = (Hub.SavedIPAddress);
@@ -741,7 +744,7 @@ namespace FocusLynx.Alpaca.Pages
                     Hub.SavedIPAddress = SelectedWiFi;
                 }
             }
-            else if (ConnectionMethod == ConnectionMethods.EthernetIP)
+            else if (ConnectionMethod == ConnectionMethods.WiredEthernet)
             {
                 if (SelectedEthernet != String.Empty && SelectedEthernet != null)
                 {

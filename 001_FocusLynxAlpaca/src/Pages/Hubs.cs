@@ -3,7 +3,7 @@ using FocusLynx.Alpaca.Data;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using Jalrobex.FocusLynx;
+using Jalrobex.FocuserManager;
 using System;
 using System.Linq;
 
@@ -77,7 +77,7 @@ namespace FocusLynx.Alpaca.Pages
             builder.SetUpdatesAttributeName("value");
             // Key 0 is Hub 1 and is never offered for removal; labels add one, so key 2 shows as
             // "Hub 3".
-            foreach (var hub in HubStorage.Hubs.Where(h => h.Key != 0))
+            foreach (var hub in DeviceInstanceManager.Hubs.Where(h => h.Key != 0))
             {
                 builder.OpenElement(22, "option");
                 builder.AddAttribute(23, "value", hub.Key);
@@ -119,8 +119,8 @@ namespace FocusLynx.Alpaca.Pages
         {
             // Only picks a default when nothing is selected and at least one extra hub exists;
             // with only Hub 1 the selection stays 0 and RemoveHub warns.
-            if (SelectedHub == 0 && HubStorage.Hubs.Count > 1)
-                SelectedHub = HubStorage.Hubs.Where(h => h.Key != 0).Last().Key;
+            if (SelectedHub == 0 && DeviceInstanceManager.Hubs.Count > 1)
+                SelectedHub = DeviceInstanceManager.Hubs.Where(h => h.Key != 0).Last().Key;
 
             base.OnInitialized();
         }
@@ -131,15 +131,15 @@ namespace FocusLynx.Alpaca.Pages
             {
                 // On failure the catch shows the message as an error toast and skips the menu
                 // refresh and reselection.
-                HubStorage.AddNewInstance();
+                DeviceInstanceManager.AddNewInstance();
                 StateHasChanged();
                 DisplaySuccess("Added a new Hub.");
                 // Tells the side menu to redraw so the new hub shows there too.
                 this.menuRefresh.Changed();
                 // Reselects the last non-default hub, normally the one just added, so Remove
                 // targets it by default.
-                if (HubStorage.Hubs.Count > 1)
-                    SelectedHub = HubStorage.Hubs.Where(h => h.Key != 0).Last().Key;
+                if (DeviceInstanceManager.Hubs.Count > 1)
+                    SelectedHub = DeviceInstanceManager.Hubs.Where(h => h.Key != 0).Last().Key;
 
             }
             catch (Exception e)
@@ -157,11 +157,11 @@ namespace FocusLynx.Alpaca.Pages
                     {
                         // Removal is skipped quietly if the selected key is no longer present, but
                         // the confirmation box is still cleared.
-                        if (HubStorage.Hubs.Any(h => h.Key == SelectedHub))
+                        if (DeviceInstanceManager.Hubs.Any(h => h.Key == SelectedHub))
                         {
                             // SelectedHub keeps the removed key afterwards; a second Remove then
                             // finds nothing and only clears the box.
-                            HubStorage.RemoveInstance(SelectedHub);
+                            DeviceInstanceManager.RemoveInstance(SelectedHub);
                             DisplaySuccess("Removed hub");
                             this.menuRefresh.Changed();
                         }

@@ -23,7 +23,7 @@ namespace FocusLynx.Alpaca.Pages
         /// This is looked up again on every access. The "as" cast yields null both for an unknown
         /// ID and for a device that is not this Focuser type, so every use must tolerate null.
         /// </summary>
-        private Focuser Focuser => FocuserManager.DeviceInstanceManager.GetFocuserOrDefault(FocuserID) as Focuser;
+        private Focuser Focuser => Jalrobex.FocuserManager.DeviceInstanceManager.GetFocuserOrDefault(FocuserID) as Focuser;
         public bool FocuserConnected => Focuser?.Connected ?? false;
 
         private string DescModeA { get; set; }
@@ -248,7 +248,7 @@ namespace FocusLynx.Alpaca.Pages
         {
             // Each hub key covers two focuser IDs, since integer division maps IDs 4 and 5 both to
             // hub 2 and ID 1 to hub 0.
-            if (!FocuserManager.DeviceInstanceManager.Hubs.ContainsKey(FocuserID / 2))
+            if (!Jalrobex.FocuserManager.DeviceInstanceManager.Hubs.ContainsKey(FocuserID / 2))
             {
                 DisplayError("Unknown hub requested, redirecting to default");
                 NavigationManager.NavigateTo($"/instancesettings/{(int)(0)}");

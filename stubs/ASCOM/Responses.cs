@@ -1,0 +1,82 @@
+// Stand-in for the ASCOM Alpaca library's response classes, which no package registry here serves.
+// Only the classes and members that this program builds are here; property names are the Alpaca JSON names.
+using System.Collections.Generic;
+
+namespace ASCOM.Common.Alpaca
+{
+    public abstract class Response
+    {
+        public uint ClientTransactionID { get; set; }
+        public uint ServerTransactionID { get; set; }
+        public int ErrorNumber { get; set; }
+        public string ErrorMessage { get; set; } = string.Empty;
+    }
+
+    public class IntListResponse : Response
+    {
+        public IntListResponse(uint clientTransactionID, uint serverTransactionID, IList<int> value)
+        {
+            ClientTransactionID = clientTransactionID;
+            ServerTransactionID = serverTransactionID;
+            Value = value;
+        }
+
+        public IList<int> Value { get; set; }
+    }
+
+    public class AlpacaDescription
+    {
+        public AlpacaDescription(string serverName, string manufacturer, string manufacturerVersion, string location)
+        {
+            ServerName = serverName;
+            Manufacturer = manufacturer;
+            ManufacturerVersion = manufacturerVersion;
+            Location = location;
+        }
+
+        public string ServerName { get; set; }
+        public string Manufacturer { get; set; }
+        public string ManufacturerVersion { get; set; }
+        public string Location { get; set; }
+    }
+
+    public class AlpacaDescriptionResponse : Response
+    {
+        public AlpacaDescriptionResponse(uint clientTransactionID, uint serverTransactionID, AlpacaDescription value)
+        {
+            ClientTransactionID = clientTransactionID;
+            ServerTransactionID = serverTransactionID;
+            Value = value;
+        }
+
+        public AlpacaDescription Value { get; set; }
+    }
+
+    public class AlpacaConfiguredDevice
+    {
+        public AlpacaConfiguredDevice(string deviceName, string deviceType, int deviceNumber, string uniqueID)
+        {
+            DeviceName = deviceName;
+            DeviceType = deviceType;
+            DeviceNumber = deviceNumber;
+            UniqueID = uniqueID;
+        }
+
+        public string DeviceName { get; set; }
+        public string DeviceType { get; set; }
+        public int DeviceNumber { get; set; }
+        public string UniqueID { get; set; }
+    }
+
+    public class AlpacaConfiguredDevicesResponse : Response
+    {
+        public AlpacaConfiguredDevicesResponse(uint clientTransactionID, uint serverTransactionID, List<AlpacaConfiguredDevice> value)
+        {
+            ClientTransactionID = clientTransactionID;
+            ServerTransactionID = serverTransactionID;
+            Value = value;
+        }
+
+        public List<AlpacaConfiguredDevice> Value { get; set; }
+    }
+}

@@ -6,6 +6,12 @@ namespace ASCOM.Common.Alpaca
 {
     public abstract class Response
     {
+        protected Response(uint clientTransactionID, uint serverTransactionID)
+        {
+            ClientTransactionID = clientTransactionID;
+            ServerTransactionID = serverTransactionID;
+        }
+
         public uint ClientTransactionID { get; set; }
         public uint ServerTransactionID { get; set; }
         public int ErrorNumber { get; set; }
@@ -14,10 +20,8 @@ namespace ASCOM.Common.Alpaca
 
     public class IntListResponse : Response
     {
-        public IntListResponse(uint clientTransactionID, uint serverTransactionID, IList<int> value)
+        public IntListResponse(uint clientTransactionID, uint serverTransactionID, IList<int> value) : base(clientTransactionID, serverTransactionID)
         {
-            ClientTransactionID = clientTransactionID;
-            ServerTransactionID = serverTransactionID;
             Value = value;
         }
 
@@ -42,10 +46,8 @@ namespace ASCOM.Common.Alpaca
 
     public class AlpacaDescriptionResponse : Response
     {
-        public AlpacaDescriptionResponse(uint clientTransactionID, uint serverTransactionID, AlpacaDescription value)
+        public AlpacaDescriptionResponse(uint clientTransactionID, uint serverTransactionID, AlpacaDescription value) : base(clientTransactionID, serverTransactionID)
         {
-            ClientTransactionID = clientTransactionID;
-            ServerTransactionID = serverTransactionID;
             Value = value;
         }
 
@@ -70,10 +72,8 @@ namespace ASCOM.Common.Alpaca
 
     public class AlpacaConfiguredDevicesResponse : Response
     {
-        public AlpacaConfiguredDevicesResponse(uint clientTransactionID, uint serverTransactionID, List<AlpacaConfiguredDevice> value)
+        public AlpacaConfiguredDevicesResponse(uint clientTransactionID, uint serverTransactionID, List<AlpacaConfiguredDevice> value) : base(clientTransactionID, serverTransactionID)
         {
-            ClientTransactionID = clientTransactionID;
-            ServerTransactionID = serverTransactionID;
             Value = value;
         }
 

@@ -79,4 +79,64 @@ namespace ASCOM.Common.Alpaca
 
         public List<AlpacaConfiguredDevice> Value { get; set; }
     }
+
+    /// <summary>
+    /// The answer to a method call or a property set: no value.
+    /// </summary>
+    public class MethodResponse : Response
+    {
+        public MethodResponse(uint clientTransactionID, uint serverTransactionID) : base(clientTransactionID, serverTransactionID)
+        {
+        }
+    }
+
+    public class BoolResponse : Response
+    {
+        public BoolResponse(uint clientTransactionID, uint serverTransactionID, bool value) : base(clientTransactionID, serverTransactionID)
+        {
+            Value = value;
+        }
+
+        public bool Value { get; set; }
+    }
+
+    public class IntResponse : Response
+    {
+        public IntResponse(uint clientTransactionID, uint serverTransactionID, int value) : base(clientTransactionID, serverTransactionID)
+        {
+            Value = value;
+        }
+
+        public int Value { get; set; }
+    }
+
+    public class DoubleResponse : Response
+    {
+        public DoubleResponse(uint clientTransactionID, uint serverTransactionID, double value) : base(clientTransactionID, serverTransactionID)
+        {
+            Value = value;
+        }
+
+        public double Value { get; set; }
+    }
+
+    public class StringResponse : Response
+    {
+        public StringResponse(uint clientTransactionID, uint serverTransactionID, string value) : base(clientTransactionID, serverTransactionID)
+        {
+            Value = value;
+        }
+
+        public string Value { get; set; }
+    }
+
+    public class StringListResponse : Response
+    {
+        public StringListResponse(uint clientTransactionID, uint serverTransactionID, IList<string> value) : base(clientTransactionID, serverTransactionID)
+        {
+            Value = value;
+        }
+
+        public IList<string> Value { get; set; }
+    }
 }

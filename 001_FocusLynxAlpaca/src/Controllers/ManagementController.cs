@@ -120,12 +120,12 @@ namespace FocusLynx.Alpaca.Controllers
 
                     if (hub.Value.HubController.SupportsFocuser2)
                     {
-                        name = GetNickName(hub.Value.Focuser1.Nickname, hub.Value.Focuser1.Name);
+                        name = GetNickName(hub.Value.Focuser2.Nickname, hub.Value.Focuser2.Name);
                         if (devices.Any(d => d.DeviceName == name)) 
                         { 
                             name = name + " - " + hub.Key.ToString();
                         }
-                        devices.Add(new AlpacaConfiguredDevice(name, "Focuser", hub.Key*2 + 1, hub.Value.Focuser1.InstanceUUID.ToString()));
+                        devices.Add(new AlpacaConfiguredDevice(name, "Focuser", hub.Key*2 + 1, hub.Value.Focuser2.InstanceUUID.ToString()));
                     }
                 }
                 catch (Exception ex)

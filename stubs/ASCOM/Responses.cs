@@ -90,53 +90,41 @@ namespace ASCOM.Common.Alpaca
         }
     }
 
-    public class BoolResponse : Response
+    /// <summary>
+    /// The answer to a property read: its value.
+    /// </summary>
+    public abstract class ValueResponse<T> : Response
     {
-        public BoolResponse(uint clientTransactionID, uint serverTransactionID, bool value) : base(clientTransactionID, serverTransactionID)
+        protected ValueResponse(uint clientTransactionID, uint serverTransactionID, T value) : base(clientTransactionID, serverTransactionID)
         {
             Value = value;
         }
 
-        public bool Value { get; set; }
+        public T Value { get; set; }
     }
 
-    public class IntResponse : Response
+    public class BoolResponse : ValueResponse<bool>
     {
-        public IntResponse(uint clientTransactionID, uint serverTransactionID, int value) : base(clientTransactionID, serverTransactionID)
-        {
-            Value = value;
-        }
-
-        public int Value { get; set; }
+        public BoolResponse(uint clientTransactionID, uint serverTransactionID, bool value) : base(clientTransactionID, serverTransactionID, value) { }
     }
 
-    public class DoubleResponse : Response
+    public class IntResponse : ValueResponse<int>
     {
-        public DoubleResponse(uint clientTransactionID, uint serverTransactionID, double value) : base(clientTransactionID, serverTransactionID)
-        {
-            Value = value;
-        }
-
-        public double Value { get; set; }
+        public IntResponse(uint clientTransactionID, uint serverTransactionID, int value) : base(clientTransactionID, serverTransactionID, value) { }
     }
 
-    public class StringResponse : Response
+    public class DoubleResponse : ValueResponse<double>
     {
-        public StringResponse(uint clientTransactionID, uint serverTransactionID, string value) : base(clientTransactionID, serverTransactionID)
-        {
-            Value = value;
-        }
-
-        public string Value { get; set; }
+        public DoubleResponse(uint clientTransactionID, uint serverTransactionID, double value) : base(clientTransactionID, serverTransactionID, value) { }
     }
 
-    public class StringListResponse : Response
+    public class StringResponse : ValueResponse<string>
     {
-        public StringListResponse(uint clientTransactionID, uint serverTransactionID, IList<string> value) : base(clientTransactionID, serverTransactionID)
-        {
-            Value = value;
-        }
+        public StringResponse(uint clientTransactionID, uint serverTransactionID, string value) : base(clientTransactionID, serverTransactionID, value) { }
+    }
 
-        public IList<string> Value { get; set; }
+    public class StringListResponse : ValueResponse<IList<string>>
+    {
+        public StringListResponse(uint clientTransactionID, uint serverTransactionID, IList<string> value) : base(clientTransactionID, serverTransactionID, value) { }
     }
 }

@@ -18,14 +18,22 @@ namespace ASCOM.Common.Alpaca
         public string ErrorMessage { get; set; } = string.Empty;
     }
 
-    public class IntListResponse : Response
+    /// <summary>
+    /// The answer to a property read: its value.
+    /// </summary>
+    public abstract class ValueResponse<T> : Response
     {
-        public IntListResponse(uint clientTransactionID, uint serverTransactionID, IList<int> value) : base(clientTransactionID, serverTransactionID)
+        protected ValueResponse(uint clientTransactionID, uint serverTransactionID, T value) : base(clientTransactionID, serverTransactionID)
         {
             Value = value;
         }
 
-        public IList<int> Value { get; set; }
+        public T Value { get; set; }
+    }
+
+    public class IntListResponse : ValueResponse<IList<int>>
+    {
+        public IntListResponse(uint clientTransactionID, uint serverTransactionID, IList<int> value) : base(clientTransactionID, serverTransactionID, value) { }
     }
 
     public class AlpacaDescription
@@ -44,14 +52,9 @@ namespace ASCOM.Common.Alpaca
         public string Location { get; set; }
     }
 
-    public class AlpacaDescriptionResponse : Response
+    public class AlpacaDescriptionResponse : ValueResponse<AlpacaDescription>
     {
-        public AlpacaDescriptionResponse(uint clientTransactionID, uint serverTransactionID, AlpacaDescription value) : base(clientTransactionID, serverTransactionID)
-        {
-            Value = value;
-        }
-
-        public AlpacaDescription Value { get; set; }
+        public AlpacaDescriptionResponse(uint clientTransactionID, uint serverTransactionID, AlpacaDescription value) : base(clientTransactionID, serverTransactionID, value) { }
     }
 
     public class AlpacaConfiguredDevice
@@ -70,14 +73,9 @@ namespace ASCOM.Common.Alpaca
         public string UniqueID { get; set; }
     }
 
-    public class AlpacaConfiguredDevicesResponse : Response
+    public class AlpacaConfiguredDevicesResponse : ValueResponse<List<AlpacaConfiguredDevice>>
     {
-        public AlpacaConfiguredDevicesResponse(uint clientTransactionID, uint serverTransactionID, List<AlpacaConfiguredDevice> value) : base(clientTransactionID, serverTransactionID)
-        {
-            Value = value;
-        }
-
-        public List<AlpacaConfiguredDevice> Value { get; set; }
+        public AlpacaConfiguredDevicesResponse(uint clientTransactionID, uint serverTransactionID, List<AlpacaConfiguredDevice> value) : base(clientTransactionID, serverTransactionID, value) { }
     }
 
     /// <summary>
@@ -88,19 +86,6 @@ namespace ASCOM.Common.Alpaca
         public MethodResponse(uint clientTransactionID, uint serverTransactionID) : base(clientTransactionID, serverTransactionID)
         {
         }
-    }
-
-    /// <summary>
-    /// The answer to a property read: its value.
-    /// </summary>
-    public abstract class ValueResponse<T> : Response
-    {
-        protected ValueResponse(uint clientTransactionID, uint serverTransactionID, T value) : base(clientTransactionID, serverTransactionID)
-        {
-            Value = value;
-        }
-
-        public T Value { get; set; }
     }
 
     public class BoolResponse : ValueResponse<bool>

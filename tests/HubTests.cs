@@ -114,6 +114,26 @@ namespace Tests
             string folder = Path.Combine(SettingsPaths.ApplicationDataPath, "Jalrobex", "FocuserData");
             string instanceList = Path.Combine(folder, "HubInstanceData.xml");
 
+            // A hub that never saved a setting is removed while no hub's settings folder exists.
+            string hubFolder = Path.Combine(folder, "FocusLynxHub");
+            if (Directory.Exists(hubFolder))
+            {
+                Directory.Move(hubFolder, hubFolder + ".kept");
+            }
+            try
+            {
+                int unsaved = DeviceInstanceManager.AddNewInstance();
+                DeviceInstanceManager.RemoveInstance(unsaved);
+                Assert.False(DeviceInstanceManager.Hubs.ContainsKey(unsaved));
+            }
+            finally
+            {
+                if (Directory.Exists(hubFolder + ".kept"))
+                {
+                    Directory.Move(hubFolder + ".kept", hubFolder);
+                }
+            }
+
             int id = DeviceInstanceManager.AddNewInstance();
             DeviceInstanceManager.Hubs[id].ConnectionMethod = ConnectionMethods.WiFi;
             DeviceInstanceManager.Hubs[id].SavedIPAddress = "127.0.0.2";

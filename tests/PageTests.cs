@@ -159,6 +159,8 @@ namespace Tests
             var hub = Connect();
             var cut = ctx.Render<WiFiSetup>(p => p.Add(x => x.HubID, 0));
 
+            Button(cut, "Setup").Click();
+            Assert.EndsWith("wifiip/0", CurrentUri);
             Button(cut, "Scan").Click();
             cut.WaitForAssertion(() => Assert.Equal(5, cut.FindAll("#networks option").Count), TimeSpan.FromSeconds(30));
             cut.Find("#networks").Change("Observatory");

@@ -17,7 +17,7 @@ namespace HubStandIn
         private const string DiscoveryQuery = "Discovery: Who is out there?";
         private const double StepsPerSecond = 2000.0;
         private const string HubFirmware = "2.7.2";
-        private const string WiFiFirmware = "1.2.0";
+        private const string WiFiFirmware = "2.2.0";
 
         // Error lines must not contain a reply header word (STATUS, CONFIG, ...), because the
         // library looks for those before it looks for "ER=".

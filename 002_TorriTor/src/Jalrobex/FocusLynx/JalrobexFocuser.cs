@@ -74,8 +74,12 @@ namespace Jalrobex.FocusLynx
         public void Clear()
         {
             SettingsData.Clear();
-            // Deletes the file even during registration, unlike Save.
-            System.IO.File.Delete(System.IO.Path.Combine(dataPath, InstanceDataFileName));
+            // Deletes the file even during registration, unlike Save. A hub that never saved a
+            // setting may have no folder yet, and then there is nothing to delete.
+            if (System.IO.Directory.Exists(dataPath))
+            {
+                System.IO.File.Delete(System.IO.Path.Combine(dataPath, InstanceDataFileName));
+            }
         }
 
         public void SetSetting(string key, string value)

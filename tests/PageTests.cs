@@ -58,13 +58,27 @@ namespace Tests
             Assert.Equal([0], DeviceInstanceManager.Hubs.Keys);
 
             Button(cut, "Add").Click();
-            Assert.Equal([0, 1], DeviceInstanceManager.Hubs.Keys);
+            Button(cut, "Add").Click();
+            Assert.Equal([0, 1, 2], DeviceInstanceManager.Hubs.Keys);
             Assert.Equal("Hub 2", cut.Find("option").TextContent);
+            Button(cut, "Remove").Click();
+            Assert.Equal([0, 1], DeviceInstanceManager.Hubs.Keys);
+            Assert.True(Button(cut, "Remove").HasAttribute("disabled"));
+            cut.Find("input[type=checkbox]").Change(true);
             Button(cut, "Remove").Click();
 
             Assert.Equal([0], DeviceInstanceManager.Hubs.Keys);
             Assert.True(Button(cut, "Remove").HasAttribute("disabled"));
-            Assert.Equal([ToastLevel.Warning, ToastLevel.Success, ToastLevel.Success], toasts);
+            Assert.Equal([ToastLevel.Warning, ToastLevel.Success, ToastLevel.Success, ToastLevel.Success, ToastLevel.Success], toasts);
+        }
+
+        [Fact]
+        public void AnUnknownHubRedirectsToTheFirstHub()
+        {
+            ctx.Render<FocusLynxHub>(p => p.Add(x => x.HubID, 5));
+
+            Assert.EndsWith("focuslynxhub/0", CurrentUri);
+            Assert.Contains(ToastLevel.Error, toasts);
         }
 
         [Theory]
@@ -114,6 +128,11 @@ namespace Tests
             Assert.False(focuser.IsMoving);
             Assert.NotEqual(target, stopped);
             cut.WaitForAssertion(() => Assert.Contains($">{stopped}<", cut.Markup));
+
+            cut.FindAll("input[type=number]")[0].Change("-200000");
+            cut.Find("#move_in").Click();
+            Assert.Equal(focuser.MaxStep, Hub.InternalFocuser1.LastFocuserStatus.TargetPosSteps);
+            cut.Find("#halt").Click();
         }
 
         [Theory]

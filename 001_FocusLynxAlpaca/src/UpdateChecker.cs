@@ -65,8 +65,7 @@ namespace FocusLynx.Alpaca
                 if (CurrentVersion.CompareTo(LatestVersion) < 0)
                 {
                     NewVersionAvailable = true;
-                    // ToString(3) throws if LatestVersion has fewer than three parts, e.g. "1.2".
-                    Log.Information($"A newer version " + this.LatestVersion.ToString(3) + " of this software is available.");
+                    Log.Information($"A newer version " + this.LatestVersion.ToString() + " of this software is available.");
                     NewVersionDetected?.Invoke(this, new());
 
                 }

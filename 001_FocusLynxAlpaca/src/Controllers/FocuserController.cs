@@ -33,7 +33,7 @@ namespace FocusLynx.Alpaca.Controllers
         /// </summary>
         private IActionResult Process(int DeviceNumber, uint ClientID, uint ClientTransactionID, Func<IFocuser, uint, Response> request, string payload = "")
         {
-            uint serverTransactionID = transactionID++;
+            uint serverTransactionID = System.Threading.Interlocked.Increment(ref transactionID) - 1;
             AlpacaController.LogAPICall(HttpContext.Connection.RemoteIpAddress, HttpContext.Request.Path.ToString(), ClientID, ClientTransactionID, serverTransactionID, payload);
 
             if (!ModelState.IsValid)

@@ -30,10 +30,9 @@ namespace FocusLynx.Alpaca.Controllers
         {
             get
             {
-                // Each read returns the current value and then advances it, so every access
-                // consumes one ID. In the default unchecked context it wraps to zero after
-                // uint.MaxValue.
-                return transactionID++;
+                // Each read returns the current value and then advances it atomically, so every
+                // access, on any thread, consumes its own ID. It wraps to zero after uint.MaxValue.
+                return System.Threading.Interlocked.Increment(ref transactionID) - 1;
             }
         }
 

@@ -76,7 +76,7 @@ public class Server
                     {
                         if (ip.Address.AddressFamily == AddressFamily.InterNetworkV6)
                         {
-                            if (ip.Address.IsIPv6LinkLocal == true || (ip.Address == IPAddress.Parse("::1")))
+                            if (ip.Address.IsIPv6LinkLocal == true || ip.Address.Equals(IPAddress.IPv6Loopback))
                             {
                                 clients.Add(NewClient(ip.Address, ipProps.GetIPv6Properties().Index));
                             }

@@ -597,9 +597,11 @@ namespace FocusLynx.Alpaca.Pages
             {
                 if (Connected)
                 {
-                    // Moving in stops at 0; for example position 50 minus 100 moves to 0.
+                    // Moving in stops at 0; for example position 50 minus 100 moves to 0. A negative
+                    // step stops at MaxStep.
                     int moveAmt = Focuser.Position - RelMoveAmount;
                     if (moveAmt < 0) moveAmt = 0;
+                    if (moveAmt > Focuser.MaxStep) moveAmt = Focuser.MaxStep;
                     Focuser.Move(moveAmt);
                 }
             }
@@ -615,8 +617,10 @@ namespace FocusLynx.Alpaca.Pages
                 if (Connected)
                 {
                     int moveAmt = Focuser.Position + RelMoveAmount;
-                    // Moving out stops at MaxStep, mirroring the lower clamp in Move_In.
+                    // Moving out stops at MaxStep, mirroring the lower clamp in Move_In, and a
+                    // negative step stops at 0.
                     if (moveAmt > Focuser.MaxStep) moveAmt = Focuser.MaxStep;
+                    if (moveAmt < 0) moveAmt = 0;
                     Focuser.Move(moveAmt);
                 }
             }

@@ -47,6 +47,9 @@ namespace FocusLynx.Alpaca.Pages
         /// </summary>
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
+            // An unknown HubID renders nothing until OnAfterRender has redirected to hub 0.
+            if (Hub == null)
+                return;
             builder.OpenElement(0, "body");
             builder.AddMarkupContent(1, "\r\n    ");
 
@@ -355,23 +358,30 @@ namespace FocusLynx.Alpaca.Pages
 
         public string GetSetting(string key)
         {
-            if (!settings.ContainsKey(key))
+            // The timer thread and the renderer both use the dictionary, so each access is locked.
+            lock (settings)
             {
-                return string.Empty;
-            }
+                if (!settings.ContainsKey(key))
+                {
+                    return string.Empty;
+                }
 
-            return settings[key];
+                return settings[key];
+            }
         }
 
         public void SetSetting(string key, string value)
         {
-            if (settings.ContainsKey(key))
+            lock (settings)
             {
-                settings[key] = value;
-            }
-            else
-            {
-                settings.Add(key, value);
+                if (settings.ContainsKey(key))
+                {
+                    settings[key] = value;
+                }
+                else
+                {
+                    settings.Add(key, value);
+                }
             }
         }
 
@@ -672,8 +682,8 @@ namespace FocusLynx.Alpaca.Pages
         }
 
         /// <summary>
-        /// An unknown HubID redirects to hub 0. This check runs after rendering, so the first
-        /// render has already read Hub, which can be null here.
+        /// An unknown HubID redirects to hub 0. This check runs after rendering, and the render
+        /// of an unknown HubID is empty.
         /// </summary>
         protected override void OnAfterRender(bool firstRender)
         {
@@ -712,7 +722,10 @@ namespace FocusLynx.Alpaca.Pages
             // built below. Each selection prefers the hub's saved value, otherwise the first entry
             // in its list, and an empty list leaves it unchanged.
             await base.SetParametersAsync(parameters);
-            // After setting the HubID, go load the settings
+            // After setting the HubID, go load the settings. An unknown HubID has none; OnAfterRender
+            // redirects it.
+            if (Hub == null)
+                return;
 
             if (ComPorts.Contains(Hub.COMPortName))
                 SelectedComPorts = Hub.COMPortName;
@@ -736,8 +749,9 @@ namespace FocusLynx.Alpaca.Pages
         public string[] ComPorts
         {
             // Ports are sorted so that the dropdown order and the fallback to the first entry stay
-            // the same from one render to the next.
-            get { return Hub.AvailibleSerialPorts.Select(p => p.Port).OrderBy(o => o).ToArray(); }
+            // the same from one render to the next. Ports hidden from the dropdown are left out, so
+            // no fallback selects one.
+            get { return Hub.AvailibleSerialPorts.Select(p => p.Port).Where(p => !p.Contains("ttyAMA0")).OrderBy(o => o).ToArray(); }
         }
 
         public string[] EthernetIPs
@@ -821,7 +835,7 @@ namespace FocusLynx.Alpaca.Pages
             }
         }
 
-        private void Refresh()
+        private async Task Refresh()
         {
             try
             {
@@ -831,9 +845,9 @@ namespace FocusLynx.Alpaca.Pages
             {
                 DisplayError(ex.Message);
             }
-            // Blocks the circuit for 2 s, presumably so the search can add addresses before the
+            // Waits 2 s, without blocking the circuit, so the search can add addresses before the
             // lists are redrawn.
-            System.Threading.Thread.Sleep(2000);
+            await Task.Delay(2000);
             StateHasChanged();
         }
 

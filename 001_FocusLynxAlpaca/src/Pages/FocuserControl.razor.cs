@@ -288,21 +288,28 @@ namespace FocusLynx.Alpaca.Pages
         public int GetSetting(string key)
         {
             // Keys are the setting name with FocuserID appended, so "MoveAmount" for focuser 3 is
-            // stored as "MoveAmount3". A key that has never been set reads as 100.
-            if (!settings.ContainsKey(key + FocuserID.ToString()))
-                return 100; // defaulting to 100 since this is a common amount
-            return settings[key + FocuserID.ToString()];
+            // stored as "MoveAmount3". A key that has never been set reads as 100. Connect writes
+            // from a worker thread while the timer's renders read, so each access is locked.
+            lock (settings)
+            {
+                if (!settings.ContainsKey(key + FocuserID.ToString()))
+                    return 100; // defaulting to 100 since this is a common amount
+                return settings[key + FocuserID.ToString()];
+            }
         }
 
         public void SetSetting(string key, int value)
         {
             // This adds the key on first write and overwrites it after that, so setting the same
             // key twice never throws a duplicate-key error.
-            if (!settings.ContainsKey(key+FocuserID.ToString()))
+            lock (settings)
             {
-                settings.Add(key + FocuserID.ToString(), value);
+                if (!settings.ContainsKey(key+FocuserID.ToString()))
+                {
+                    settings.Add(key + FocuserID.ToString(), value);
+                }
+                else settings[key + FocuserID.ToString()] = value;
             }
-            else settings[key + FocuserID.ToString()] = value;
         }
 
         public void Dispose()
@@ -645,10 +652,11 @@ namespace FocusLynx.Alpaca.Pages
             {
                 if (Connected)
                 {
-                    // Only the lower bound can be passed when moving in, so the result is clamped
-                    // to 0. At position 50 with a step of 100, the focuser moves to 0.
+                    // The result is clamped to 0 through MaxStep, so at position 50 with a step of
+                    // 100 the focuser moves to 0, and a negative step cannot pass MaxStep.
                     int moveTo = Focuser.Position - RelMoveAmount;
                     if (moveTo < 0) moveTo = 0;
+                    if (moveTo > Focuser.MaxStep) moveTo = Focuser.MaxStep;
                     Focuser.Move(moveTo);
                 }
             }
@@ -664,11 +672,11 @@ namespace FocusLynx.Alpaca.Pages
             {
                 if (Connected)
                 {
-                    // Only the upper bound can be passed when moving out, so the result is clamped
-                    // to MaxStep. At position 124950 with a step of 100 and a MaxStep of 125000,
-                    // the focuser moves to 125000.
+                    // The result is clamped to 0 through MaxStep. At position 124950 with a step of
+                    // 100 and a MaxStep of 125000, the focuser moves to 125000.
                     int moveTo = Focuser.Position + RelMoveAmount;
                     if (moveTo > Focuser.MaxStep) moveTo = Focuser.MaxStep;
+                    if (moveTo < 0) moveTo = 0;
                     Focuser.Move(moveTo);
                 }
             }

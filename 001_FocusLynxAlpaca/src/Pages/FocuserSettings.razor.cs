@@ -398,6 +398,7 @@ namespace FocusLynx.Alpaca.Pages {
             if (!DeviceInstanceManager.Hubs.ContainsKey(this.FocuserID / 2)) {
                 this.DisplayError("Unknown focuser requested, redirecting to default");
                 this.NavigationManager.NavigateTo("/instancesettings/" + 0.ToString());
+                return;
             }
 
             // The ID may name a device that is not this Focuser class, because the cast in the

@@ -298,21 +298,28 @@ namespace FocusLynx.Alpaca.Pages
 
         public string GetSetting(string key)
         {
-            if (!settings.ContainsKey(key))
-                return String.Empty;
+            // The timer thread and the renderer both use the dictionary, so each access is locked.
+            lock (settings)
+            {
+                if (!settings.ContainsKey(key))
+                    return String.Empty;
 
-            return settings[key];
+                return settings[key];
+            }
         }
 
         public void SetSetting(string key, string value)
         {
-            if (!settings.ContainsKey(key))
+            lock (settings)
             {
-                settings.Add(key, value);
-            }
-            else
-            {
-                settings[key] = value;
+                if (!settings.ContainsKey(key))
+                {
+                    settings.Add(key, value);
+                }
+                else
+                {
+                    settings[key] = value;
+                }
             }
         }
 
@@ -640,8 +647,8 @@ namespace FocusLynx.Alpaca.Pages
             // entry found. If a list is empty, its selection keeps its previous value.
             await base.SetParametersAsync(parameters);
 
-            // This dereferences Hub, which is null for an unknown HubID. The redirect in
-            // OnInitializedAsync runs only after this method.
+            // For an unknown HubID, Hub is the first hub (Jalrobex.FocuserManager's
+            // GetValueOrDefault), until the redirect in OnInitializedAsync takes effect.
             if (this.ComPorts.Any(p => p.Port == Hub.COMPortName))
             {
                 SelectedComPorts = Hub.COMPortName;
@@ -674,8 +681,9 @@ namespace FocusLynx.Alpaca.Pages
 
         public List<PortData> ComPorts
         {
-            // The ports are sorted by name so the list order stays stable across refreshes.
-            get { return Hub.AvailibleSerialPorts.OrderBy(o => o.Port).ToList(); }
+            // The ports are sorted by name so the list order stays stable across refreshes. Ports
+            // hidden from the list are left out, so no fallback selects one.
+            get { return Hub.AvailibleSerialPorts.Where(p => !p.Port.Contains("ttyAMA0")).OrderBy(o => o.Port).ToList(); }
         }
 
         // Ethernet IP addressses that are valid
@@ -783,19 +791,19 @@ namespace FocusLynx.Alpaca.Pages
             }
         }
 
-        private void Refresh()
+        private async Task Refresh()
         {
             try
             {
-                // Network discovery is started and then given a fixed 2 s, during which this
-                // thread is blocked, before the lists of addresses are rebuilt by the render.
+                // Network discovery is started and then given a fixed 2 s, without blocking the
+                // page, before the lists of addresses are rebuilt by the render.
                 NetworkDiscovery.Search();
             }
             catch(Exception e)
             {
                 DisplayError(e.Message);
             }
-            Thread.Sleep(2000);
+            await Task.Delay(2000);
             StateHasChanged();
         }
 

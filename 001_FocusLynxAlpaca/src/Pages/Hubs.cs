@@ -159,9 +159,10 @@ namespace FocusLynx.Alpaca.Pages
                         // the confirmation box is still cleared.
                         if (DeviceInstanceManager.Hubs.Any(h => h.Key == SelectedHub))
                         {
-                            // SelectedHub keeps the removed key afterwards; a second Remove then
-                            // finds nothing and only clears the box.
+                            // The last remaining extra hub is selected afterwards and the list
+                            // shows it, so a second Remove removes the hub shown.
                             DeviceInstanceManager.RemoveInstance(SelectedHub);
+                            SelectedHub = DeviceInstanceManager.Hubs.Keys.LastOrDefault(k => k != 0);
                             DisplaySuccess("Removed hub");
                             this.menuRefresh.Changed();
                         }

@@ -252,6 +252,7 @@ namespace FocusLynx.Alpaca.Pages
             {
                 DisplayError("Unknown hub requested, redirecting to default");
                 NavigationManager.NavigateTo($"/instancesettings/{(int)(0)}");
+                return;
             }
             if (Focuser == null)
             {

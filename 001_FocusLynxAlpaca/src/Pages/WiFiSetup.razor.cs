@@ -237,14 +237,13 @@ namespace FocusLynx.Alpaca.Pages
 
         public void Reset()
         {
-            try { this.Hub.WiFiResetDefaults(); }
-            catch (Exception e) { this.DisplayError(e.Message); }
-            finally
+            try
             {
-                // This sits in finally, so the success toast appears even after the reset has
-                // thrown and shown an error.
+                this.Hub.WiFiResetDefaults();
+                // The success toast follows only a reset that did not throw.
                 this.DisplaySuccess("Wi-Fi network information reset. If you wish to connect to the default Wi-Fi network, wait approximately 30 seconds for the focuser hub to reconfigure itself, then use the change the connection settings to reconnect to the hub.");
             }
+            catch (Exception e) { this.DisplayError(e.Message); }
             // The hub is disconnected whether or not the reset worked. The finally still navigates
             // away, even when the wrapped exception escapes the click handler.
             try { this.Hub.DisconnectHub(); }

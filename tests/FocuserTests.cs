@@ -138,6 +138,17 @@ namespace Tests
         }
 
         [Fact]
+        public void TemperatureCompensationReportIsRead()
+        {
+            var focuser = Connect().InternalFocuser2;
+
+            focuser.TempCompReceivedEvent.Reset();
+            Hub.focuserCommunicator.SendString("<F2GETTCI>", null);
+
+            Assert.True(focuser.TempCompReceivedEvent.WaitOne(4000));
+        }
+
+        [Fact]
         public void TemperatureCompensationPresetsAreSaved()
         {
             var hub = Connect();

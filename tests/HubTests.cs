@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
+using FocusLynx.DataTypes;
 using Jalrobex.Cross.Utilities;
 using Jalrobex.FocusLynx;
 using Jalrobex.FocuserManager;
@@ -191,6 +193,27 @@ namespace Tests
                 silent.Stop();
                 Fixture.Restart();
             }
+        }
+
+        private sealed class Link : EthernetCommunicatorAsync
+        {
+            internal Link() : base("127.0.0.1", "9760") { }
+
+            internal void Receive(string line) => ProcessReceivedData(line);
+        }
+
+        [Fact]
+        public void AcknowledgementsReachWaitersQueuedWhileOthersArrive()
+        {
+            var link = new Link();
+            var waiters = Enumerable.Range(0, 20000).Select(_ => new FocuserManualResetEvent(CmdResponseOptions.SET)).ToArray();
+
+            Parallel.Invoke(
+                () => Parallel.ForEach(waiters, w => link.SendString("<FHSCLB050>", w)),
+                () => { foreach (var w in waiters) link.Receive("SET"); });
+            foreach (var w in waiters) link.Receive("SET");
+
+            Assert.All(waiters, w => Assert.True(w.WaitOne(0)));
         }
 
         [Fact]

@@ -487,12 +487,12 @@ namespace HubStandIn
         }
 
         /// <summary>
-        /// The library reads "TEMP COMP1" (length 10, focuser digit at index 9).
+        /// The hub's header is "TEMP COMP 1" (length 11, focuser digit at index 10).
         /// </summary>
         private static string TempComp(FocuserState f)
         {
             int[] i = f.Intercepts;
-            return Block("TEMP COMP" + f.Number, ("TempIn A", Int(i[0])), ("TempIn B", Int(i[1])), ("TempIn C", Int(i[2])),
+            return Block("TEMP COMP " + f.Number, ("TempIn A", Int(i[0])), ("TempIn B", Int(i[1])), ("TempIn C", Int(i[2])),
                 ("TempIn D", Int(i[3])), ("TempIn E", Int(i[4])), ("StepSize", Int(f.StepSize)));
         }
 

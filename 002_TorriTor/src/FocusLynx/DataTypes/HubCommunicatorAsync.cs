@@ -166,9 +166,11 @@ namespace FocusLynx.DataTypes
         readonly Queue<FocuserManualResetEvent> pendingHomeAcks = new Queue<FocuserManualResetEvent>();
         readonly Queue<FocuserManualResetEvent> pendingHaltAcks = new Queue<FocuserManualResetEvent>();
         /// <summary>
-        /// Commands are enqueued by callers and dequeued by the receive thread.
+        /// Commands are enqueued by callers and dequeued by the receive thread, so every access to
+        /// it and to the acknowledgement queues above holds queueLock.
         /// </summary>
         readonly Queue<string> pendingCommands = new Queue<string>();
+        readonly object queueLock = new object();
 
         readonly TransactionTimeoutLock statusLock1 = new TransactionTimeoutLock(2000);
         readonly TransactionTimeoutLock statusLock2 = new TransactionTimeoutLock(2000);
@@ -187,8 +189,8 @@ namespace FocusLynx.DataTypes
         volatile AutoRefreshState autoRefreshState;
         volatile short statusUpdateCount;
         /// <summary>
-        /// Counts timer ticks with no received byte while auto-refresh is on. It is reset whenever
-        /// any byte arrives or a response completes.
+        /// Counts timer ticks with no received byte while auto-refresh is on. It is reset on each
+        /// connect and whenever any byte arrives or a response completes.
         /// </summary>
         volatile int disconnectWatchdog = 0;
 
@@ -226,14 +228,15 @@ namespace FocusLynx.DataTypes
         #region PUBLIC METHODS
 
         /// <summary>
-        /// Resets the line interpreter, then starts the receive thread and the pacing timer. If the
-        /// thread is still alive, only the timer is restarted.
+        /// Resets the line interpreter and the disconnect watchdog, then starts the receive thread
+        /// and the pacing timer. If the thread is still alive, only the timer is restarted.
         /// </summary>
         public virtual void CreateAndConnect()
         {
             this.interpreterState = InterpreterState.Idle;
             this.responseType = InterpreterResponseType.NONE;
             this.responseData.Clear();
+            this.disconnectWatchdog = 0;
 
             if (receiveThread != null && receiveThread.IsAlive)
             {
@@ -318,7 +321,8 @@ namespace FocusLynx.DataTypes
                         // Queued commands always go before auto-refresh polls.
                         if (pendingCommands.Count > 0)
                         {
-                            string s = pendingCommands.Dequeue();
+                            string s;
+                            lock (queueLock) s = pendingCommands.Dequeue();
                             Logger.LogMessage("Now sending command: " + s, LogEventLevel.Verbose);
                             SendCmdString(s);
                             timeToSendNextCommand = false;
@@ -597,6 +601,7 @@ namespace FocusLynx.DataTypes
 
                         // Entries already abandoned by a timeout are discarded, and the first live
                         // waiter is signalled. An acknowledgement with no live waiter is dropped.
+                        lock (queueLock)
                         do
                         {
                             if (this.pendingMoveAcks.Count <= 0)
@@ -622,6 +627,7 @@ namespace FocusLynx.DataTypes
                     {
                         FocuserManualResetEvent resetEvent = null;
 
+                        lock (queueLock)
                         do
                         {
                             if (this.pendingSetAcks.Count <= 0)
@@ -647,6 +653,7 @@ namespace FocusLynx.DataTypes
                     {
                         FocuserManualResetEvent resetEvent = null;
 
+                        lock (queueLock)
                         do
                         {
                             if (this.pendingHaltAcks.Count <= 0)
@@ -672,6 +679,7 @@ namespace FocusLynx.DataTypes
                     {
                         FocuserManualResetEvent resetEvent = null;
 
+                        lock (queueLock)
                         do
                         {
                             if (this.pendingHomeAcks.Count <= 0)
@@ -710,12 +718,12 @@ namespace FocusLynx.DataTypes
                     else if (incomingLine.Contains("TEMP COMP"))
                     {
                         //"TEMP COMP 1"
-                        if (incomingLine.Length != 10)
+                        if (incomingLine.Length != 11)
                         {
                             return;
                         }
 
-                        char focuserNumber = incomingLine[9];
+                        char focuserNumber = incomingLine[10];
                         int focuserIndex;
 
                         if (Int32.TryParse(focuserNumber.ToString(), out focuserIndex) == false)
@@ -852,25 +860,28 @@ namespace FocusLynx.DataTypes
         /// </summary>
         public void SendString(string p, FocuserManualResetEvent responseEvent)
         {
-            pendingCommands.Enqueue(p);
-
-            if (responseEvent != null)
+            lock (queueLock)
             {
-                if (responseEvent.Command == CmdResponseOptions.M)
+                pendingCommands.Enqueue(p);
+
+                if (responseEvent != null)
                 {
-                    pendingMoveAcks.Enqueue(responseEvent);
-                }
-                else if (responseEvent.Command == CmdResponseOptions.SET)
-                {
-                    pendingSetAcks.Enqueue(responseEvent);
-                }
-                else if (responseEvent.Command == CmdResponseOptions.H)
-                {
-                    pendingHomeAcks.Enqueue(responseEvent);
-                }
-                else if (responseEvent.Command == CmdResponseOptions.HALTED)
-                {
-                    pendingHaltAcks.Enqueue(responseEvent);
+                    if (responseEvent.Command == CmdResponseOptions.M)
+                    {
+                        pendingMoveAcks.Enqueue(responseEvent);
+                    }
+                    else if (responseEvent.Command == CmdResponseOptions.SET)
+                    {
+                        pendingSetAcks.Enqueue(responseEvent);
+                    }
+                    else if (responseEvent.Command == CmdResponseOptions.H)
+                    {
+                        pendingHomeAcks.Enqueue(responseEvent);
+                    }
+                    else if (responseEvent.Command == CmdResponseOptions.HALTED)
+                    {
+                        pendingHaltAcks.Enqueue(responseEvent);
+                    }
                 }
             }
         }

@@ -87,16 +87,16 @@ namespace TorriTor
             if (ScanStartTime.AddSeconds(5) < DateTime.Now)
             {
                 // On the first tick after the 5-second window, the machine is forced into Started
-                // and the buffer is advanced once. After that, WiFiScanInProgress is false and
-                // every later tick goes straight to LoadNextResult. ScanStartTime is not reset, so
-                // the window check stays satisfied.
+                // and the buffer is advanced once. The flag is cleared before the advance waits
+                // for its reply, so ticks during that wait go straight to LoadNextResult and never
+                // advance again. ScanStartTime is not reset, so the window check stays satisfied.
                 if (WiFiScanInProgress)
                 {
                     //If there's an issue with the original scan (like the ESP transitioned to client mode before we could scan, abort on the initial scan)
                     //This should at least speed up the recovery to idle.
+                    WiFiScanInProgress = false;
                     loadstate = NetworkLoadStates.Started;
                     AdvanceNetworkBuffer();
-                    WiFiScanInProgress = false;
                 }
                 else
                 {
@@ -144,6 +144,7 @@ namespace TorriTor
                             {
                                 loadstate = NetworkLoadStates.Finished;
                                 ScanTimer.Stop();
+                                break;
                             }
 
                             //If we hadn't previously found this network, add it to the list.
@@ -159,8 +160,7 @@ namespace TorriTor
                         break;
                     case NetworkLoadStates.LoadNext:
                         // Keep loading until the list holds as many networks as the module
-                        // reported. A reported count of zero also ends here, because the count is
-                        // then never above the list size.
+                        // reported.
                         if (FoundNetworks.Count < foundnetworks)
                         {
                             AdvanceNetworkBuffer();
@@ -201,6 +201,11 @@ namespace TorriTor
         }
 
         internal ISettingsProvider SettingsStorage { get; private set; }
+
+        /// <summary>
+        /// The logging provider given to the constructor, or a console logger when none is given.
+        /// </summary>
+        private ILoggingProvider Logger { get; }
 
         /// <summary>
         /// Determines how the hub connects 2 a computer
@@ -374,6 +379,7 @@ namespace TorriTor
             }
 
             SettingsStorage = provider;
+            Logger = logger;
 
             Logger.LogMessage($"Constructing device {HubID} class.", LogEventLevel.Info);
             //Initialize settings from storage
@@ -615,10 +621,10 @@ namespace TorriTor
                 DataParser parser = new DataParser(lines, " = ");
                 var obj = JsonConvert.DeserializeObject<JsonDeviceTypes>(parser.GetDataFromKey("Devices"));
                 AvailibleDevices.Clear();
+                DeviceTypes.Clear();
 
-                // AvailibleDevices is rebuilt on each reply, but DeviceTypes is only appended to,
-                // so it grows across repeated replies. Only designators found in FocuserProfiles
-                // are added, each at most once.
+                // AvailibleDevices and DeviceTypes are rebuilt on each reply. Only designators
+                // found in FocuserProfiles are added to AvailibleDevices, each at most once.
                 foreach (string dev in obj.devs)
                 {
                     DeviceTypes.Add(dev);
@@ -1399,7 +1405,12 @@ namespace TorriTor
 
             //Set the value
             string cmd = "<FHSCLB" + newVal.ToString("000") + ">";
-            SendCommand(cmd, CmdResponseOptions.SET, "setting LED Brightness", CMD_RESPONSE_TIMEOUT);
+            FocuserManualResetEvent mre = new FocuserManualResetEvent(CmdResponseOptions.SET);
+            SendCommand(cmd, mre);
+            if (mre.TimeoutOccurred)
+            {
+                return;
+            }
 
             InternalFocuser1.LastFocuserConfig.LedBrightness = newVal;
         }

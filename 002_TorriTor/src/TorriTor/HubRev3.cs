@@ -694,6 +694,8 @@ namespace TorriTor
 
         internal ISettingsProvider SettingsStorage { get; private set; }
 
+        private ILoggingProvider Logger { get; }
+
         /// <summary>
         /// The selected connection method.
         /// </summary>
@@ -831,9 +833,10 @@ namespace TorriTor
             InstanceID = instanceID;
             // With no provider given, settings are kept in memory only.
             if (provider == null) provider = new InternalDictionaySettings();
-            // This logger is created here, but the class logs through Logger.
+            // Without a given logger, the class logs to the console.
             if (logger == null) logger = new ConsoleLoggingProvider();
             SettingsStorage = provider;
+            Logger = logger;
             Logger.LogMessage(string.Format("Constructing device {0} class.", InstanceID));
             string temp = SettingsStorage.GetSetting(pConnMeth);
             try
@@ -1055,10 +1058,9 @@ namespace TorriTor
                 DataParser parser = new DataParser(result, " = ");
                 var types = JsonConvert.DeserializeObject<JsonDeviceTypes>(parser.GetDataFromKey("Devices"));
                 AvailibleDevices.Clear();
+                DeviceTypes.Clear();
                 foreach (var dev in types.devs)
                 {
-                    // DeviceTypes is never cleared, so each reply adds to the list from earlier
-                    // ones.
                     DeviceTypes.Add(dev);
                     // A designator is added only if a matching profile exists and it isn't already
                     // in the list, so duplicate reports give one entry.
@@ -1503,10 +1505,11 @@ namespace TorriTor
                 if (WiFiScanInProgress)
                 {
                     // The first step after the wait only loads the first result into the buffer.
-                    // Later ticks read it through LoadNextResult.
+                    // Later ticks read it through LoadNextResult. The flag is cleared before the
+                    // advance waits for its reply, so ticks during that wait never advance again.
+                    WiFiScanInProgress = false;
                     loadstate = NetworkLoadStates.Started;
                     AdvanceNetworkBuffer();
-                    WiFiScanInProgress = false;
                     return;
                 }
                 else
@@ -1535,12 +1538,12 @@ namespace TorriTor
                         // Waits for ParseScanResponse to clear the lock, meaning the requested
                         // result has arrived.
                         if (ScanLocked) break;
-                        // A count of zero means no networks were found. The result is still added
-                        // below, so FoundNetworks holds one empty entry.
+                        // A count of zero means no networks were found, so loading ends here.
                         if (LastWiFiScanResult.FoundNetworkCount == 0)
                         {
                             loadstate = NetworkLoadStates.Finished;
                             ScanTimer.Stop();
+                            break;
                         }
                         // Results already stored under the same network index are skipped, so a
                         // repeated buffer doesn't add a duplicate.

@@ -63,7 +63,7 @@ namespace Jalrobex.FocusLynx
             catch (Exception ex)
             {
                 Logging.LogMessage(ex);
-                if (Hubs.GetValue(alpacaID) is null)
+                if (Hubs.GetValue(alpacaID / 2) is null)
                 {
                     TestFocusLynx(connectionString);
                 }
@@ -191,11 +191,12 @@ namespace Jalrobex.FocusLynx
                 if (AlpacaID % 2 == 0)
                 {
                     // Convert.ToInt16 throws for hub numbers above 32767.
-                    return Hubs.GetValueOrDefault(Convert.ToInt16(Math.Floor(AlpacaID / 2.0))).InternalFocuser1;
+                    // A hub ID that is not loaded gives the default, null.
+                    return Hubs.GetValueOrDefault(Convert.ToInt16(Math.Floor(AlpacaID / 2.0)))?.InternalFocuser1;
                 }
                 else
                 {
-                    return Hubs.GetValueOrDefault(Convert.ToInt16(Math.Floor(AlpacaID / 2.0))).InternalFocuser2;
+                    return Hubs.GetValueOrDefault(Convert.ToInt16(Math.Floor(AlpacaID / 2.0)))?.InternalFocuser2;
                 }
             }
             catch (Exception ex)

@@ -82,10 +82,8 @@ namespace TorriTor
 			this.Logger.LogMessage("Disconnecting and Nulling tcp socket object", LogEventLevel.Verbose);
 			if (this.mySocket == null)
 				return;
-			if (this.mySocket.Connected)
-			{
-				this.mySocket.Close();
-			}
+			// Closed even when the hub or network already dropped it, so its handle is released.
+			this.mySocket.Close();
 			this.mySocket = null;
 		}
 

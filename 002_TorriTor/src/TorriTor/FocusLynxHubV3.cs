@@ -1647,6 +1647,7 @@ namespace TorriTor
             get
             {
                 var devices = new List<string>();
+                lock (NetworkDiscovery.CachedDevices)
                 foreach (DiscoveredDevice dev in NetworkDiscovery.CachedDevices)
                 {
                     // Wired hubs are discovery replies that mention FOCUSLYNX but not WIFI. WiFi
@@ -1667,6 +1668,7 @@ namespace TorriTor
             get
             {
                 var devices = new List<string>();
+                lock (NetworkDiscovery.CachedDevices)
                 foreach (DiscoveredDevice dev in NetworkDiscovery.CachedDevices)
                 {
                     if (dev.Message.Contains("OPTECWIFI") || dev.Message.Contains("WIFIFOCUSLYNX"))

@@ -643,6 +643,7 @@ namespace TorriTor
             get
             {
                 List<string> ips = new List<string>();
+                lock (NetworkDiscovery.CachedDevices)
                 foreach (var cacheDevice in NetworkDiscovery.CachedDevices)
                 {
                     // Discovery messages that contain FOCUSLYNX but also WIFI are left out here;
@@ -664,6 +665,7 @@ namespace TorriTor
             get
             {
                 List<string> ips = new List<string>();
+                lock (NetworkDiscovery.CachedDevices)
                 foreach (var cacheDevice in NetworkDiscovery.CachedDevices)
                 {
                     if (cacheDevice.Message.Contains("OPTECWIFI") || cacheDevice.Message.Contains("WIFIFOCUSLYNX"))

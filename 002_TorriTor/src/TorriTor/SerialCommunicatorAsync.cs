@@ -57,10 +57,11 @@ namespace TorriTor
 			lock (_lockObj)
 			{
 				// A new SerialPort is built when none exists or when ComPortName has changed since
-				// the last one.
+				// the last one, which is closed first.
 				if ((this.myPort == null) || (!this.myPort.PortName.Equals(this.ComPortName)))
 				{
 					this.Logger.LogMessage("Creating new SerialPort object", LogEventLevel.Verbose);
+					this.myPort?.Dispose();
 					this.myPort = new SerialPort(this.ComPortName)
 					{
 						BaudRate = 115200

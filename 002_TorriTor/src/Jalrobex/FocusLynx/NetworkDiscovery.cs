@@ -16,7 +16,7 @@ namespace Jalrobex.FocusLynx
     {
         /// <summary>
         /// Static, so it is shared by every instance and by Search; it is cleared at the start of
-        /// each search.
+        /// each search. Receive callbacks run on pool threads, so every access locks the list.
         /// </summary>
         public static List<DiscoveredDevice> CachedDevices { get; } = new List<DiscoveredDevice>();
 
@@ -29,8 +29,8 @@ namespace Jalrobex.FocusLynx
 
         private readonly Action<DiscoveredDevice> callbackFunction;
         /// <summary>
-        /// Static, so constructing a second NetworkDiscovery replaces the socket that earlier
-        /// instances and Search send on.
+        /// Static, so constructing a second NetworkDiscovery closes and replaces the socket that
+        /// earlier instances and Search send on.
         /// </summary>
         private static UdpClient cachedClient;
 
@@ -38,6 +38,7 @@ namespace Jalrobex.FocusLynx
         public NetworkDiscovery(Action<DiscoveredDevice> callback)
         {
             this.callbackFunction = callback;
+            cachedClient?.Close();
             cachedClient = new UdpClient()
             {
                 EnableBroadcast = true,
@@ -54,6 +55,7 @@ namespace Jalrobex.FocusLynx
 
         public NetworkDiscovery()
         {
+            cachedClient?.Close();
             cachedClient = new UdpClient();
             IPEndPoint anyLocalIpAndRandomPort = new IPEndPoint(IPAddress.Any, 0);
             cachedClient.EnableBroadcast = true;
@@ -154,9 +156,12 @@ namespace Jalrobex.FocusLynx
                 {
                     DiscoveredDevice source = new DiscoveredDevice(ipEndPoint.Address, message);
                     // The duplicate check relies on how DiscoveredDevice defines equality.
-                    if (!NetworkDiscovery.CachedDevices.Contains(source))
+                    lock (CachedDevices)
                     {
-                        NetworkDiscovery.CachedDevices.Add(source);
+                        if (!NetworkDiscovery.CachedDevices.Contains(source))
+                        {
+                            NetworkDiscovery.CachedDevices.Add(source);
+                        }
                     }
                     // The callback gets a new object, not the cached one.
                     callbackFunction?.Invoke(new DiscoveredDevice(ipEndPoint.Address, message));
@@ -170,13 +175,13 @@ namespace Jalrobex.FocusLynx
 
         public static void Search()
         {
-            CachedDevices.Clear();
+            lock (CachedDevices) CachedDevices.Clear();
             SendDiscoveryMessage(Encoding.ASCII.GetBytes(DiscoveryMessage));
         }
 
         public void ClearCache()
         {
-            CachedDevices.Clear();
+            lock (CachedDevices) CachedDevices.Clear();
         }
 
     }

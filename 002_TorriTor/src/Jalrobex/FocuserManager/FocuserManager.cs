@@ -5,6 +5,7 @@ using Jalrobex.Interfaces;
 using TorriTor;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 
 namespace Jalrobex.FocuserManager
@@ -49,12 +50,20 @@ namespace Jalrobex.FocuserManager
             // Initialize KeysCache 
             try
             {
-                // A missing or unreadable file gives an empty list, which then becomes [0].
+                // A missing file gives an empty list, which then becomes [0] and is saved.
                 DeviceInstanceManager.KeysCache = FileSerializer.DeSerializeObjectFromFile<List<int>>(dataPath + DeviceInstanceManager.instanceDataFileName) ?? new List<int>();
             }
-            catch
+            catch (Exception ex)
             {
                 DeviceInstanceManager.KeysCache = new List<int>();
+
+                // A file that exists but cannot be read is logged and starts as [0], which skips
+                // the save below, so the hub IDs it holds are not overwritten.
+                if (File.Exists(dataPath + DeviceInstanceManager.instanceDataFileName))
+                {
+                    Logging?.LogMessage(ex);
+                    DeviceInstanceManager.KeysCache.Add(0);
+                }
             }
 
             // Add first hub instance if none existed

@@ -109,7 +109,7 @@ namespace Jalrobex.FocusLynx.PortUtils
 
         /// <summary>
         /// Returns (port name, DeviceID) for each PnP entity whose caption has "(COM". The port is
-        /// the last name from GetPortNames that appears in the caption, or empty if none does.
+        /// the name from GetPortNames that appears in parentheses in the caption, or empty if none does.
         /// </summary>
         private static List<Tuple<string, string>> GetPortPathWindows()
         {
@@ -128,7 +128,7 @@ namespace Jalrobex.FocusLynx.PortUtils
                     var caption = item.Properties.Cast<PropertyData>().ToList().FirstOrDefault(p => p.Name == "Caption");
                     foreach (var potentialPortMatch in portnames)
                     {
-                        if (caption.Value.ToString().Contains(potentialPortMatch))
+                        if (caption.Value.ToString().Contains("(" + potentialPortMatch + ")"))
                             com = potentialPortMatch;
                     }
 

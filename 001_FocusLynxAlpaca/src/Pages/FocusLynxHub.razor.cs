@@ -117,10 +117,6 @@ namespace FocusLynx.Alpaca.Pages
             builder.AddMarkupContent(46, "\r\n");
             foreach (string port in ComPorts)
             {
-                // Ports whose name contains ttyAMA0 are never offered in the list.
-                if (port.Contains("ttyAMA0"))
-                    continue;
-
                 builder.AddContent(47, "                                    ");
                 builder.OpenElement(48, "option");
                 builder.AddAttribute(49, "value", port);
@@ -749,8 +745,8 @@ namespace FocusLynx.Alpaca.Pages
         public string[] ComPorts
         {
             // Ports are sorted so that the dropdown order and the fallback to the first entry stay
-            // the same from one render to the next. Ports hidden from the dropdown are left out, so
-            // no fallback selects one.
+            // the same from one render to the next. Ports whose name contains ttyAMA0 are left out,
+            // so neither the dropdown nor a fallback offers one.
             get { return Hub.AvailibleSerialPorts.Select(p => p.Port).Where(p => !p.Contains("ttyAMA0")).OrderBy(o => o).ToArray(); }
         }
 

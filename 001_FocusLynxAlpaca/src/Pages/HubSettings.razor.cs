@@ -80,15 +80,10 @@ namespace FocusLynx.Alpaca.Pages
             builder.SetUpdatesAttributeName("value");
             foreach (PortData port in ComPorts)
             {
-                // Ports whose name contains "ttyAMA0" are left out of the list offered to the
-                // user.
-                if (!port.Port.Contains("ttyAMA0"))
-                {
-                    builder.OpenElement(40, "option");
-                    builder.AddAttribute(41, "value", port.Port);
-                    builder.AddContent(42, port.Name);
-                    builder.CloseElement();
-                }
+                builder.OpenElement(40, "option");
+                builder.AddAttribute(41, "value", port.Port);
+                builder.AddContent(42, port.Name);
+                builder.CloseElement();
             }
             builder.CloseElement();
             builder.CloseElement();
@@ -682,7 +677,8 @@ namespace FocusLynx.Alpaca.Pages
         public List<PortData> ComPorts
         {
             // The ports are sorted by name so the list order stays stable across refreshes. Ports
-            // hidden from the list are left out, so no fallback selects one.
+            // whose name contains "ttyAMA0" are left out, so neither the list nor a fallback
+            // offers one.
             get { return Hub.AvailibleSerialPorts.Where(p => !p.Port.Contains("ttyAMA0")).OrderBy(o => o.Port).ToList(); }
         }
 

@@ -1,74 +1,22 @@
-using Jalrobex.Interfaces;
-
 namespace Jalrobex.FocusLynx
 {
-    /// <summary>
-    /// Feature set of the original hub: two focusers, WiFi, Ethernet and a hand controller.
-    /// </summary>
-    public class FocusLynxClassic : IHubFeatures
+    public enum Controllers
     {
-        /// <summary>
-        /// No initialiser, so Controller stays at the default value of Controllers.
-        /// </summary>
-        public Controllers Controller { get; }
-
-        public bool SupportsFocuser2
-        {
-            get
-            {
-                return true;
-            }
-        }
-        public bool SupportsWiFi { get; } = true;
-        public bool SupportsEthernet { get; } = true;
-        public bool HandController { get; } = true;
-
-        public FocusLynxClassic()
-        {
-        }
-
+        FocusLynx,
+        LSI,
+        ThirdLynx
     }
 
     /// <summary>
-    /// Single-focuser controller; WiFi, Ethernet and hand controller all report false.
+    /// Read-only feature flags for one hub; consumers check these before using WiFi, Ethernet or a
+    /// second focuser.
     /// </summary>
-    public class LSI : IHubFeatures
+    public interface IHubFeatures
     {
-        public Controllers Controller { get; } = Controllers.LSI;
-
-        public bool SupportsWiFi { get; }
-        public bool SupportsEthernet { get; }
-        public bool HandController { get; }
-
-        public bool SupportsFocuser2
-        {
-            get
-            {
-                return false;
-
-            }
-        }
+        Controllers Controller { get; }
+        bool SupportsWiFi { get; }
+        bool SupportsEthernet { get; }
+        bool HandController { get; }
+        bool SupportsFocuser2 { get; }
     }
-
-    /// <summary>
-    /// Single-focuser controller; WiFi, Ethernet and hand controller all report false.
-    /// </summary>
-    public class ThirdLynx : IHubFeatures
-    {
-
-        public Controllers Controller { get; } = Controllers.ThirdLynx;
-
-        public bool SupportsWiFi { get; }
-        public bool SupportsEthernet { get; }
-        public bool HandController { get; }
-
-        public bool SupportsFocuser2
-        {
-            get
-            {
-                return false;
-            }
-        }
-    }
-
 }

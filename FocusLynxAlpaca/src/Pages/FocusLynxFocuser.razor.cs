@@ -277,7 +277,7 @@ namespace FocusLynx.Alpaca.Pages
             if (!Jalrobex.FocuserManager.DeviceInstanceManager.Hubs.ContainsKey(FocuserID/2))
             {
                 DisplayError("Unknown focuser requested, redirecting to default");
-                NavigationManager.NavigateTo("/focuslynxfocuser/" + (0).ToString(), false);
+                NavigationManager.NavigateTo("/focuslynxfocuser/0");
             }
 
             // This check runs after every render, including each timer-driven one, so it repeats

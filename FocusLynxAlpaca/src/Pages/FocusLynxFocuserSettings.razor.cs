@@ -452,7 +452,7 @@ namespace FocusLynx.Alpaca.Pages
             if (!Jalrobex.FocuserManager.DeviceInstanceManager.Hubs.ContainsKey(FocuserID / 2))
             {
                 DisplayError("Unknown focuser requested, redirecting to default");
-                NavigationManager.NavigateTo($"/focuslynxhub/{0}");
+                NavigationManager.NavigateTo("/focuslynxhub/0");
             }
 
             base.OnAfterRender(firstRender);
@@ -476,7 +476,7 @@ namespace FocusLynx.Alpaca.Pages
             try
             {
                 if (SyncPosition > MaximumPosition || SyncPosition < 0)
-                    DisplayWarning($"The Sync position must be between {0} and {MaximumPosition}");
+                    DisplayWarning($"The Sync position must be between 0 and {MaximumPosition}");
                 else
                     Focuser.Sync(SyncPosition);
             }

@@ -545,7 +545,7 @@ namespace FocusLynx.Alpaca.Pages
             if (!DeviceInstanceManager.Hubs.ContainsKey(FocuserID / 2))
             {
                 DisplayError("Unknown focuser requested, redirecting to default");
-                NavigationManager.NavigateTo("/focuslynxfocuser/" + 0.ToString());
+                NavigationManager.NavigateTo("/focuslynxfocuser/0");
             }
             base.OnAfterRender(firstRender);
         }

@@ -397,7 +397,7 @@ namespace FocusLynx.Alpaca.Pages {
             // first hub's settings page.
             if (!DeviceInstanceManager.Hubs.ContainsKey(this.FocuserID / 2)) {
                 this.DisplayError("Unknown focuser requested, redirecting to default");
-                this.NavigationManager.NavigateTo("/instancesettings/" + 0.ToString());
+                this.NavigationManager.NavigateTo("/instancesettings/0");
                 return;
             }
 
@@ -529,7 +529,7 @@ namespace FocusLynx.Alpaca.Pages {
                 // Zero and the maximum are both allowed. The check uses the maximum as edited on
                 // this page, which may not be saved yet.
                 if (this.SyncPosition > this.MaximumPosition || this.SyncPosition < 0)
-                    this.DisplayWarning($"The Sync position must be between {0} and {this.MaximumPosition}");
+                    this.DisplayWarning($"The Sync position must be between 0 and {this.MaximumPosition}");
                 else
                     this.Focuser!.Sync(this.SyncPosition);
 

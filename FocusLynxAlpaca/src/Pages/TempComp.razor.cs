@@ -251,14 +251,14 @@ namespace FocusLynx.Alpaca.Pages
             if (!Jalrobex.FocuserManager.DeviceInstanceManager.Hubs.ContainsKey(FocuserID / 2))
             {
                 DisplayError("Unknown hub requested, redirecting to default");
-                NavigationManager.NavigateTo($"/instancesettings/{(int)(0)}");
+                NavigationManager.NavigateTo("/instancesettings/0");
                 return;
             }
             if (Focuser == null)
             {
                 DisplayError("Not a FocusLynx, redirecting to home");
                 // Returning here keeps the base call from running after navigation.
-                NavigationManager.NavigateTo($"/");
+                NavigationManager.NavigateTo("/");
                 return;
             }
             base.OnAfterRender(firstRender);

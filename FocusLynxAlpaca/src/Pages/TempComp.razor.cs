@@ -90,8 +90,8 @@ namespace FocusLynx.Alpaca.Pages
             builder.AddAttribute(11, "class", "grid-item-left");
             builder.OpenElement(12, "select");
             builder.AddAttribute(13, "style", "width:100%;max-width:21ch;");
-            builder.AddAttribute(14, "value", BindConverter.FormatValue(TCMode, (CultureInfo)null));
-            builder.AddAttribute(15, "onchange", EventCallback.Factory.CreateBinder(this, (string value) => TCMode = value, TCMode, (CultureInfo)null));
+            builder.AddAttribute(14, "value", BindConverter.FormatValue(TCMode));
+            builder.AddAttribute(15, "onchange", EventCallback.Factory.CreateBinder(this, (string value) => TCMode = value, TCMode));
             // The browser changes "value" itself when the user picks an option, so the renderer is
             // told to treat that attribute as updated by the element.
             builder.SetUpdatesAttributeName("value");
@@ -110,7 +110,7 @@ namespace FocusLynx.Alpaca.Pages
             builder.OpenElement(19, "div");
             builder.AddAttribute(20, "class", "grid-item-left");
             builder.OpenElement(21, "button");
-            builder.AddAttribute(22, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Action(Cancel)));
+            builder.AddAttribute(22, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Cancel));
             builder.AddAttribute(23, "style", "min-width:12ch; vertical-align:middle;");
             builder.AddContent(24, "Cancel");
             builder.CloseElement();
@@ -119,7 +119,7 @@ namespace FocusLynx.Alpaca.Pages
             builder.OpenElement(25, "div");
             builder.AddAttribute(26, "class", "grid-item-right");
             builder.OpenElement(27, "button");
-            builder.AddAttribute(28, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Action(Save)));
+            builder.AddAttribute(28, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Save));
             builder.AddAttribute(29, "style", "min-width:12ch; vertical-align:middle;");
             builder.AddContent(30, "Save");
             builder.CloseElement();
@@ -150,8 +150,8 @@ namespace FocusLynx.Alpaca.Pages
             builder.OpenElement(7, "input");
             builder.AddAttribute(8, "type", "text");
             builder.AddAttribute(9, "style", "width:21ch;");
-            builder.AddAttribute(10, "value", BindConverter.FormatValue(description, (CultureInfo)null));
-            builder.AddAttribute(11, "onchange", EventCallback.Factory.CreateBinder(this, setDescription, description, (CultureInfo)null));
+            builder.AddAttribute(10, "value", BindConverter.FormatValue(description));
+            builder.AddAttribute(11, "onchange", EventCallback.Factory.CreateBinder(this, setDescription, description));
             builder.SetUpdatesAttributeName("value");
             builder.CloseElement();
             builder.CloseElement();

@@ -94,7 +94,7 @@ namespace FocusLynx.Alpaca.Pages
         /// This value feeds the Reset button's "disabled" attribute, so the button stays inactive
         /// until the confirmation checkbox is ticked.
         /// </summary>
-        public bool AllowReset => !ResetEnabled;
+        public bool ResetDisabled => !ResetEnabled;
 
         /// <summary>
         /// This list is rebuilt on every access. It merges each family's default type and its
@@ -359,7 +359,7 @@ namespace FocusLynx.Alpaca.Pages
             builder.AddAttribute(153, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Reset));
             builder.AddAttribute(154, "style", "min-width:9ch; vertical-align:middle;");
             builder.AddAttribute(155, "class", "button-140");
-            builder.AddAttribute(156, "disabled", AllowReset);
+            builder.AddAttribute(156, "disabled", ResetDisabled);
             builder.AddContent(157, "Reset");
             builder.CloseElement();
             builder.AddMarkupContent(158, " ");

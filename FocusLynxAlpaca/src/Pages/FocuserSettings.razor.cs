@@ -310,7 +310,7 @@ namespace FocusLynx.Alpaca.Pages {
             builder.AddAttribute(178, "class", "button-140");
             // Reset stays disabled until the checkbox next to it is ticked, which needs two
             // deliberate clicks.
-            builder.AddAttribute(179, "disabled", this.AllowReset);
+            builder.AddAttribute(179, "disabled", this.ResetDisabled);
             builder.AddContent(180, "Reset");
             builder.CloseElement();
             builder.AddMarkupContent(181, "\r\n                ");
@@ -490,7 +490,7 @@ namespace FocusLynx.Alpaca.Pages {
         /// This feeds the Reset button's disabled attribute, so the button stays disabled until the
         /// reset checkbox is ticked.
         /// </summary>
-        public bool AllowReset => !this.ResetEnabled;
+        public bool ResetDisabled => !this.ResetEnabled;
 
         /// <summary>
         /// The list is rebuilt on every access, in both rendering and Save. Entries are merged

@@ -433,9 +433,8 @@ namespace FocusLynx.Alpaca.Pages
                     // "No Probe" rather than an error toast.
                     try
                     {
-                        var temp = Focuser.Temperature;
                         // Two decimals, for example 12.345 is shown as "12.35°".
-                        tempString = temp.ToString("0.00") + "°";
+                        tempString = Focuser.Temperature.ToString("0.00") + "°";
                     }
                     catch
                     {
@@ -599,10 +598,10 @@ namespace FocusLynx.Alpaca.Pages
                 {
                     // Moving in stops at 0; for example position 50 minus 100 moves to 0. A negative
                     // step stops at MaxStep.
-                    int moveAmt = Focuser.Position - RelMoveAmount;
-                    if (moveAmt < 0) moveAmt = 0;
-                    if (moveAmt > Focuser.MaxStep) moveAmt = Focuser.MaxStep;
-                    Focuser.Move(moveAmt);
+                    int moveTo = Focuser.Position - RelMoveAmount;
+                    if (moveTo < 0) moveTo = 0;
+                    if (moveTo > Focuser.MaxStep) moveTo = Focuser.MaxStep;
+                    Focuser.Move(moveTo);
                 }
             }
             catch (Exception ex)
@@ -616,12 +615,12 @@ namespace FocusLynx.Alpaca.Pages
             {
                 if (Connected)
                 {
-                    int moveAmt = Focuser.Position + RelMoveAmount;
+                    int moveTo = Focuser.Position + RelMoveAmount;
                     // Moving out stops at MaxStep, mirroring the lower clamp in Move_In, and a
                     // negative step stops at 0.
-                    if (moveAmt > Focuser.MaxStep) moveAmt = Focuser.MaxStep;
-                    if (moveAmt < 0) moveAmt = 0;
-                    Focuser.Move(moveAmt);
+                    if (moveTo > Focuser.MaxStep) moveTo = Focuser.MaxStep;
+                    if (moveTo < 0) moveTo = 0;
+                    Focuser.Move(moveTo);
                 }
             }
             catch (Exception ex)

@@ -537,7 +537,7 @@ namespace TorriTor
             }
         }
 
-        internal void SendCommand(string cmd, CmdResponseOptions resp, string purpose, int CMD_RESPONSE_TIMEOUT = 2000)
+        internal void SendCommand(string cmd, CmdResponseOptions resp, string purpose, int timeout = CMD_RESPONSE_TIMEOUT)
         {
             FocuserManualResetEvent mre = new FocuserManualResetEvent(resp);
             // Commands that start with <FHSWSK carry the WiFi security key, so only a masked form
@@ -545,7 +545,7 @@ namespace TorriTor
             var loggedCmd = cmd != null && cmd.StartsWith("<FHSWSK") ? "<FHSWSK***>" : cmd;
             Logger.LogMessage("Sending " + loggedCmd + " for " + purpose, LogEventLevel.Debug);
             focuserCommunicator.SendString(cmd, mre);
-            if (mre.WaitOne(CMD_RESPONSE_TIMEOUT))
+            if (mre.WaitOne(timeout))
             {
                 ClearTimeoutCount();
                 return;

@@ -984,12 +984,12 @@ namespace TorriTor
         /// <param name="cmd"></param>
         /// <param name="resp"></param>
         /// <param name="purpose"></param>
-        /// <param name="CMD_RESPONSE_TIMEOUT"></param>
-        internal void SendCommand(string cmd, CmdResponseOptions resp, string purpose, int CMD_RESPONSE_TIMEOUT = 2000)
+        /// <param name="timeout"></param>
+        internal void SendCommand(string cmd, CmdResponseOptions resp, string purpose, int timeout = CMD_RESPONSE_TIMEOUT)
         {
             var responseEvent = new FocuserManualResetEvent(resp);
             focuserCommunicator.SendString(cmd, responseEvent);
-            if (responseEvent.WaitOne(CMD_RESPONSE_TIMEOUT))
+            if (responseEvent.WaitOne(timeout))
             {
                 ClearTimeoutCount();
                 return;

@@ -480,12 +480,10 @@ namespace TorriTor
             switch (ConnectionMethod)
             {
                 case ConnectionMethods.WiredEthernet:
-                    var savedPort = pWiredEthPort;
-                    focuserCommunicator = new EthernetCommunicatorAsync(savedIP, savedPort, Logger);
+                    focuserCommunicator = new EthernetCommunicatorAsync(savedIP, pWiredEthPort, Logger);
                     break;
                 case ConnectionMethods.WiFi:
-                    var savedWiFiPort = pWiFiEthPort;
-                    focuserCommunicator = new EthernetCommunicatorAsync(savedIP, savedWiFiPort, Logger);
+                    focuserCommunicator = new EthernetCommunicatorAsync(savedIP, pWiFiEthPort, Logger);
                     break;
                 case ConnectionMethods.Serial:
                 default:

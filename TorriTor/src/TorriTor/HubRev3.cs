@@ -917,23 +917,20 @@ namespace TorriTor
                 focuserCommunicator = null;
             }
             catch { }
-            string pCOMPortName = SettingsStorage.GetSetting(HubRev3.pCOMPortName) ?? "COM1";
-            string pIPAddressName = SettingsStorage.GetSetting(HubRev3.pIPAddress) ?? "192.168.1.100";
-            string pPortNumber;
+            string connectionString = SettingsStorage.GetSetting(pCOMPortName) ?? "COM1";
+            string savedIP = SettingsStorage.GetSetting(pIPAddress) ?? "192.168.1.100";
             switch (ConnectionMethod)
             {
                 // Wired and WiFi use the same communicator type, differing only in port: 9760 for
                 // wired, 9761 for WiFi.
                 case ConnectionMethods.WiredEthernet:
-                    pPortNumber = pWiredEthPort;
-                    focuserCommunicator = new EthernetCommunicatorAsync(pIPAddressName, pPortNumber, Logger);
+                    focuserCommunicator = new EthernetCommunicatorAsync(savedIP, pWiredEthPort, Logger);
                     break;
                 case ConnectionMethods.WiFi:
-                    pPortNumber = pWiFiEthPort;
-                    focuserCommunicator = new EthernetCommunicatorAsync(pIPAddressName, pPortNumber, Logger);
+                    focuserCommunicator = new EthernetCommunicatorAsync(savedIP, pWiFiEthPort, Logger);
                     break;
                 default:
-                    focuserCommunicator = new SerialCommunicatorAsync(pCOMPortName, Logger);
+                    focuserCommunicator = new SerialCommunicatorAsync(connectionString, Logger);
                     break;
             }
 

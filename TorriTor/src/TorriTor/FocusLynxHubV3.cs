@@ -617,13 +617,13 @@ namespace TorriTor
             try
             {
                 DataParser parser = new DataParser(lines, " = ");
-                var obj = JsonConvert.DeserializeObject<JsonDeviceTypes>(parser.GetDataFromKey("Devices"));
+                var types = JsonConvert.DeserializeObject<JsonDeviceTypes>(parser.GetDataFromKey("Devices"));
                 AvailibleDevices.Clear();
                 DeviceTypes.Clear();
 
                 // AvailibleDevices and DeviceTypes are rebuilt on each reply. Only designators
                 // found in FocuserProfiles are added to AvailibleDevices, each at most once.
-                foreach (string dev in obj.devs)
+                foreach (string dev in types.devs)
                 {
                     DeviceTypes.Add(dev);
 

@@ -840,7 +840,7 @@ namespace TorriTor
             SettingsStorage = provider;
             Logger = logger;
             Logger.LogMessage(string.Format("Constructing device {0} class.", InstanceID));
-            string temp = SettingsStorage.GetSetting(pConnMeth);
+            string savedConnMeth = SettingsStorage.GetSetting(pConnMeth);
             try
             {
                 // A stored controller ID that is missing or bad is ignored. SetControllerID then
@@ -852,7 +852,7 @@ namespace TorriTor
 
             }
 
-            if (String.IsNullOrEmpty(temp))
+            if (String.IsNullOrEmpty(savedConnMeth))
             {
                 connectionMethod = ConnectionMethods.Serial;
             }
@@ -860,7 +860,7 @@ namespace TorriTor
             {
                 // Enum.Parse throws on a stored value that is not a ConnectionMethods name, and
                 // that stops construction.
-                connectionMethod = (ConnectionMethods)Enum.Parse(typeof(ConnectionMethods), temp ?? ConnectionMethods.Serial.ToString());
+                connectionMethod = (ConnectionMethods)Enum.Parse(typeof(ConnectionMethods), savedConnMeth ?? ConnectionMethods.Serial.ToString());
             }
             // The focusers must exist before SetupFocuserCommunicator, because their parsers are
             // wired to the communicator's events.
@@ -958,9 +958,9 @@ namespace TorriTor
             // takes precedence over counting the timeout.
             if (errorCodeReceived != string.Empty)
             {
-                var temp = errorCodeReceived;
+                var error = errorCodeReceived;
                 errorCodeReceived = string.Empty;
-                throw new InvalidOperationException("The device returned the following error in response to a received command. " + temp);
+                throw new InvalidOperationException("The device returned the following error in response to a received command. " + error);
             }
             // The counter increases on each timeout, and the one that finds it at 10 or more, the
             // eleventh in a row, disconnects and throws. Any answered command resets it through
@@ -1323,18 +1323,18 @@ namespace TorriTor
         {
             if (errorCodeReceived != string.Empty)
             {
-                var temp = errorCodeReceived;
+                var error = errorCodeReceived;
                 errorCodeReceived = string.Empty;
                 // This text marks a reply in another protocol, which points to the wrong kind of
                 // device.
-                if (temp.Contains("ERROR ID ="))
+                if (error.Contains("ERROR ID ="))
                 {
                     throw new InvalidOperationException(
                         "Received a Gemini style error code in response to a FocusLynx command. Are you connected to a FocusLynx?");
                 }
                 else
                 {
-                    throw new InvalidOperationException(String.Format("Received an error code to command {0} while connecting. The error code is: {1}. This could mean that the Firmware is out of date.", command, temp));
+                    throw new InvalidOperationException(String.Format("Received an error code to command {0} while connecting. The error code is: {1}. This could mean that the Firmware is out of date.", command, error));
                 }
             }
             throw new TimeoutException(String.Format("Timed out waiting for {0} while trying to connect. This likely means that the device connection method is incorrect or a physical connection has an issue.", command));

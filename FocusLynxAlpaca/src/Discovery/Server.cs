@@ -158,10 +158,10 @@ public class Server
                         Log.Information($"Received a discovery packet from {remoteEndPoint.Address} at {DateTime.Now}");
 
                         //Respond
-                        var ted = Encoding.ASCII.GetBytes(@"{""AlpacaPort"": " + port + "}");
+                        var reply = Encoding.ASCII.GetBytes(@"{""AlpacaPort"": " + port + "}");
                         // Sends a unicast reply to the sender's endpoint. With port 11111 the body
                         // is {"AlpacaPort": 11111}.
-                        udpClient.Send(ted, ted.Length, remoteEndPoint);
+                        udpClient.Send(reply, reply.Length, remoteEndPoint);
                     }
                 }
             }

@@ -35,7 +35,7 @@ namespace FocusLynx.Alpaca.Pages
         /// <summary>
         /// Inverted for the button's "disabled" attribute: true while the box is unticked.
         /// </summary>
-        private bool AllowRemove => !EnableRemove;
+        private bool DisableRemove => !EnableRemove;
 
         /// <summary>
         /// Renders the add and remove hub sections.
@@ -103,7 +103,7 @@ namespace FocusLynx.Alpaca.Pages
             builder.AddAttribute(34, "style", "min-width:12ch; vertical-align:middle;");
             // Blazor omits the attribute when the value is false, so the button is enabled only
             // while EnableRemove is true.
-            builder.AddAttribute(35, "disabled", AllowRemove);
+            builder.AddAttribute(35, "disabled", DisableRemove);
             builder.AddContent(36, "Remove");
             builder.CloseElement();
             builder.CloseElement();

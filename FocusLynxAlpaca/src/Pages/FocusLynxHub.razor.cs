@@ -243,9 +243,9 @@ namespace FocusLynx.Alpaca.Pages
             builder.AddAttribute(132, "id", "wiredip");
             builder.AddAttribute(133, "type", "button");
             builder.AddAttribute(134, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, NavWired));
-            // Despite the name, true here means the button is disabled: it is true while the hub
+            // True here means the button is disabled: it is true while the hub
             // is disconnected or has no Ethernet.
-            builder.AddAttribute(135, "disabled", WiredConfigEnabled);
+            builder.AddAttribute(135, "disabled", DisableWiredConfig);
             builder.AddAttribute(136, "class", "button-140");
             builder.AddContent(137, "Wired IP Config");
             builder.CloseElement();
@@ -277,7 +277,7 @@ namespace FocusLynx.Alpaca.Pages
             builder.AddAttribute(158, "id", "wifiip");
             builder.AddAttribute(159, "type", "button");
             builder.AddAttribute(160, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, NavWiFi));
-            builder.AddAttribute(161, "disabled", WiFiConfigEnabled);
+            builder.AddAttribute(161, "disabled", DisableWiFiConfig);
             builder.AddAttribute(162, "class", "button-140");
             builder.AddContent(163, "WiFi Config");
             builder.CloseElement();
@@ -328,9 +328,9 @@ namespace FocusLynx.Alpaca.Pages
             builder.AddAttribute(198, "id", "focuser2settings");
             builder.AddAttribute(199, "type", "button");
             builder.AddAttribute(200, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, NavFocuser2));
-            // As with WiredConfigEnabled, true disables the button: it is true when the hub is
+            // As with DisableWiredConfig, true disables the button: it is true when the hub is
             // disconnected or lacks a second focuser.
-            builder.AddAttribute(201, "disabled", SupportsFocuser2);
+            builder.AddAttribute(201, "disabled", DisableFocuser2);
             builder.AddAttribute(202, "class", "button-140");
             builder.AddContent(203, "Setup Focuser 2");
             builder.CloseElement();
@@ -455,10 +455,9 @@ namespace FocusLynx.Alpaca.Pages
         }
 
         /// <summary>
-        /// All three flags below are true when the button should be disabled, not when it should be
-        /// enabled. Hub.HubController is only read while the hub is connected.
+        /// All three flags below are true when the button should be disabled. Hub.HubController is only read while the hub is connected.
         /// </summary>
-        public bool WiredConfigEnabled
+        public bool DisableWiredConfig
         {
             get
             {
@@ -469,7 +468,7 @@ namespace FocusLynx.Alpaca.Pages
             }
         }
 
-        public bool WiFiConfigEnabled
+        public bool DisableWiFiConfig
         {
             get
             {
@@ -480,7 +479,7 @@ namespace FocusLynx.Alpaca.Pages
             }
         }
 
-        public bool SupportsFocuser2
+        public bool DisableFocuser2
         {
             get
             {

@@ -181,7 +181,7 @@ namespace FocusLynx.Alpaca.Pages
             builder.AddAttribute(100, "id", "wiredip");
             builder.AddAttribute(101, "type", "button");
             builder.AddAttribute(102, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, NavWired));
-            builder.AddAttribute(103, "disabled", WiredConfigEnabled);
+            builder.AddAttribute(103, "disabled", DisableWiredConfig);
             builder.AddAttribute(104, "class", "button-140");
             builder.AddContent(105, "Wired IP Config");
             builder.CloseElement();
@@ -210,7 +210,7 @@ namespace FocusLynx.Alpaca.Pages
             builder.AddAttribute(122, "id", "wifiip");
             builder.AddAttribute(123, "type", "button");
             builder.AddAttribute(124, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, NavWiFi));
-            builder.AddAttribute(125, "disabled", WiFiConfigEnabled);
+            builder.AddAttribute(125, "disabled", DisableWiFiConfig);
             builder.AddAttribute(126, "class", "button-140");
             builder.AddContent(127, "WiFi Config");
             builder.CloseElement();
@@ -254,7 +254,7 @@ namespace FocusLynx.Alpaca.Pages
             builder.AddAttribute(152, "id", "focuser2settings");
             builder.AddAttribute(153, "type", "button");
             builder.AddAttribute(154, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, NavFocuser2));
-            builder.AddAttribute(155, "disabled", SupportsFocuser2);
+            builder.AddAttribute(155, "disabled", DisableFocuser2);
             builder.AddAttribute(156, "class", "button-140");
             builder.AddContent(157, "Setup Focuser 2");
             builder.CloseElement();
@@ -388,10 +388,10 @@ namespace FocusLynx.Alpaca.Pages
         }
 
         /// <summary>
-        /// Despite its name, true disables the button. It is true when the hub is disconnected or
+        /// True disables the Wired IP Config button. It is true when the hub is disconnected or
         /// has no Ethernet support.
         /// </summary>
-        public bool WiredConfigEnabled
+        public bool DisableWiredConfig
         {
             get
             {
@@ -410,7 +410,7 @@ namespace FocusLynx.Alpaca.Pages
         /// True means the WiFi Config button is disabled: the hub is disconnected or does not
         /// support WiFi.
         /// </summary>
-        public bool WiFiConfigEnabled
+        public bool DisableWiFiConfig
         {
             get
             {
@@ -429,7 +429,7 @@ namespace FocusLynx.Alpaca.Pages
         /// True means Setup Focuser 2 is disabled: the hub is disconnected or has no second
         /// focuser.
         /// </summary>
-        public bool SupportsFocuser2
+        public bool DisableFocuser2
         {
             get
             {

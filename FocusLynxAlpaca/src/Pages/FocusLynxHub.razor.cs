@@ -594,10 +594,10 @@ namespace FocusLynx.Alpaca.Pages
         {
             get
             {
-                string temp = GetSetting("LastConnectionState" + HubID.ToString());
-                if (temp == string.Empty)
+                string value = GetSetting("LastConnectionState" + HubID.ToString());
+                if (value == string.Empty)
                     return false;
-                return bool.Parse(temp);
+                return bool.Parse(value);
             }
             set
             {

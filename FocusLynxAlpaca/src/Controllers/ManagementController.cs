@@ -49,9 +49,7 @@ namespace FocusLynx.Alpaca.Controllers
             // than the ID returned to the client.
             AlpacaController.LogAPICall(HttpContext.Connection.RemoteIpAddress, HttpContext.Request.Path.ToString(), ClientID, ClientTransactionID, TransactionID, "");
 
-            IntListResponse response = new(ClientTransactionID, TransactionID, new int[] { 1 });
-
-            return response;
+            return new IntListResponse(ClientTransactionID, TransactionID, new int[] { 1 });
         }
 
 
@@ -73,9 +71,7 @@ namespace FocusLynx.Alpaca.Controllers
 
             string Location = DeviceManager.GetLocation();
 
-            AlpacaDescriptionResponse description = new(ClientTransactionID, TransactionID, new(ServerName, Manufacturer, ServerSettings.ServerVersion, Location));
-
-            return description;
+            return new AlpacaDescriptionResponse(ClientTransactionID, TransactionID, new(ServerName, Manufacturer, ServerSettings.ServerVersion, Location));
         }
 
         /// <summary>
@@ -141,9 +137,7 @@ namespace FocusLynx.Alpaca.Controllers
 
             AlpacaController.LogAPICall(HttpContext.Connection.RemoteIpAddress, HttpContext.Request.Path.ToString(), ClientID, ClientTransactionID, TransactionID, "");
 
-            AlpacaConfiguredDevicesResponse response = new(ClientTransactionID, TransactionID, devices);
-
-            return response;
+            return new AlpacaConfiguredDevicesResponse(ClientTransactionID, TransactionID, devices);
         }
     }
 }

@@ -42,7 +42,7 @@ namespace FocusLynx.Alpaca
         }
 
 
-        private static readonly string dataPath = (Jalrobex.Cross.Utilities.SettingsPaths.ApplicationDataPath + @"/Jalrobex/FocusLynxData/").ToString();
+        private static readonly string dataPath = Jalrobex.Cross.Utilities.SettingsPaths.ApplicationDataPath + @"/Jalrobex/FocusLynxData/";
         private static readonly string instanceDataFileName = "ServerSettings.xml";
 
        

@@ -8,8 +8,8 @@ using System.Net;
 
 namespace FocusLynx.Alpaca.Pages
 {
-    [Microsoft.AspNetCore.Components.RouteAttribute("/wifiip")]
-    [Microsoft.AspNetCore.Components.RouteAttribute("/wifiip/{HubID:int}")]
+    [Route("/wifiip")]
+    [Route("/wifiip/{HubID:int}")]
     public partial class WiFiIP : ComponentBase
     {
         [Parameter]

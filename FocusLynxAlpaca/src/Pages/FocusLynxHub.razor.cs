@@ -686,7 +686,7 @@ namespace FocusLynx.Alpaca.Pages
             {
                 // Requested hub doesn't exist, redirect to a sane location.
                 DisplayError("Unknown Hub Requested, redirecting to default");
-                NavigationManager.NavigateTo("/focuslynxhub/" + (0).ToString(), false);
+                NavigationManager.NavigateTo("/focuslynxhub/0");
             }
             base.OnAfterRender(firstRender);
         }

@@ -586,7 +586,7 @@ namespace FocusLynx.Alpaca.Pages
             if (!DeviceInstanceManager.Hubs.ContainsKey(HubID))
             {
                 DisplayError("Unknown Hub Requested, redirecting to default");
-                NavigationManager.NavigateTo($"/instancesettings/{0}", forceLoad: false);
+                NavigationManager.NavigateTo("/instancesettings/0");
             }
         }
 
@@ -607,7 +607,7 @@ namespace FocusLynx.Alpaca.Pages
             if (!DeviceInstanceManager.Hubs.ContainsKey(HubID))
             {
                 DisplayError("Unknown Hub Requested, redirecting to default");
-                NavigationManager.NavigateTo($"/instancesettings/{0}", forceLoad: false);
+                NavigationManager.NavigateTo("/instancesettings/0");
             }
 
             base.OnAfterRender(firstRender);

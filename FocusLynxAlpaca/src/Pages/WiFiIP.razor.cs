@@ -52,7 +52,7 @@ namespace FocusLynx.Alpaca.Pages
             if (!DeviceInstanceManager.Hubs.ContainsKey(HubID))
             {
                 DisplayError("Unknown hub requested, redirecting to default");
-                NavigationManager.NavigateTo($"/instancesettings/{0}");
+                NavigationManager.NavigateTo("/instancesettings/0");
             }
             base.OnAfterRender(firstRender);
         }

@@ -85,7 +85,7 @@ namespace FocusLynx.Alpaca.Pages
             if (!DeviceInstanceManager.Hubs.ContainsKey(this.HubID))
             {
                 DisplayError("Unknown hub requested, redirecting to default");
-                this.NavigationManager.NavigateTo("/instancesettings/" + 0.ToString(), false, false);
+                this.NavigationManager.NavigateTo("/instancesettings/0");
             }
             base.OnAfterRender(firstRender);
         }

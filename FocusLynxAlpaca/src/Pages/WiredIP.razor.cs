@@ -59,7 +59,7 @@ public partial class WiredIP
         if (DeviceInstanceManager.Hubs.ContainsKey(HubID) == false)
         {
             DisplayError("Unknown hub requested, redirecting to default");
-            NavigationManager.NavigateTo($"/instancesettings/{0}");
+            NavigationManager.NavigateTo("/instancesettings/0");
         }
 
         base.OnAfterRender(firstRender);

@@ -8,7 +8,7 @@ using CrossCOM.Utilities;
 namespace FocusLynx.Alpaca
 {
     /// <summary>
-    /// Adapts the ASCOM ILoggingProvider interface onto the process-wide static Serilog logger.
+    /// Adapts the CrossCOM ILoggingProvider interface onto the process-wide static Serilog logger.
     /// </summary>
     public class SerilogInjectable : ILoggingProvider
     {

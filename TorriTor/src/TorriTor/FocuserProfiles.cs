@@ -68,33 +68,33 @@ namespace TorriTor
             FocuserTypes.Add(deviceOKLynx);
             FocuserType deviceOLLynx = new FocuserType("OL", "Sagitta 2 OAG", 0.53, "Jalrobex Sagitta 2 OAG and Focuser", MadeBy.Jalrobex, Mode.None);
             FocuserTypes.Add(deviceOLLynx);
-            FocuserType deviceF = new FocuserType("FA", "QuickSync Hi-Torque", 1.06985, "Jalrobex QuickSync FT motor in High Torque mode", MadeBy.Jalrobex, Mode.HiTorque);
-            FocuserType deviceG = new FocuserType("FB", "QuickSync Hi-Speed", 1.06985, "Jalrobex QuickSync FT motor in High Speed mode", MadeBy.Jalrobex, Mode.HiSpeed);
-            FocuserTypes.Add(deviceF);
-            FocuserTypes.Add(deviceG);
-            FocuserType deviceQ = new FocuserType("FC", "StellarVue Focuser", 1.138, "Jalrobex DirectSync motor for StellarVue Focuser", MadeBy.Jalrobex, Mode.None);
-            FocuserTypes.Add(deviceQ);
-            FocuserType deviceH = new FocuserType("FD", "DirectSync Hi-Torque", 1, "Jalrobex DirectSync motor in High Torque mode", MadeBy.Jalrobex, Mode.HiTorque);
-            FocuserType deviceI = new FocuserType("FF", "DirectSync Hi-Speed", 1, "Jalrobex DirectSync motor in High Speed mode", MadeBy.Jalrobex, Mode.HiSpeed);
-            FocuserTypes.Add(deviceH);
-            FocuserTypes.Add(deviceI);
+            FocuserType deviceFA = new FocuserType("FA", "QuickSync Hi-Torque", 1.06985, "Jalrobex QuickSync FT motor in High Torque mode", MadeBy.Jalrobex, Mode.HiTorque);
+            FocuserType deviceFB = new FocuserType("FB", "QuickSync Hi-Speed", 1.06985, "Jalrobex QuickSync FT motor in High Speed mode", MadeBy.Jalrobex, Mode.HiSpeed);
+            FocuserTypes.Add(deviceFA);
+            FocuserTypes.Add(deviceFB);
+            FocuserType deviceFC = new FocuserType("FC", "StellarVue Focuser", 1.138, "Jalrobex DirectSync motor for StellarVue Focuser", MadeBy.Jalrobex, Mode.None);
+            FocuserTypes.Add(deviceFC);
+            FocuserType deviceFD = new FocuserType("FD", "DirectSync Hi-Torque", 1, "Jalrobex DirectSync motor in High Torque mode", MadeBy.Jalrobex, Mode.HiTorque);
+            FocuserType deviceFF = new FocuserType("FF", "DirectSync Hi-Speed", 1, "Jalrobex DirectSync motor in High Speed mode", MadeBy.Jalrobex, Mode.HiSpeed);
+            FocuserTypes.Add(deviceFD);
+            FocuserTypes.Add(deviceFF);
             // Starlight Devices
-            FocuserType deviceJ = new FocuserType("SO", "Microtouch MSM Hi-Speed", 3.5052, "Starlight Instruments MicroTouch MSM unipolar motor in High Speed mode", MadeBy.Starlight, Mode.HiSpeed);
-            FocuserType deviceK = new FocuserType("SP", "Microtouch MSM Hi-Torque", 3.5052, "Starlight Instruments MicroTouch MSM unipolar motor in High Torque mode", MadeBy.Starlight, Mode.HiTorque);
-            FocuserTypes.Add(deviceK);
-            FocuserTypes.Add(deviceJ);
-            FocuserType deviceRR = new FocuserType("SQ", "FeatherTouch Micro for SCT", 0.24, "Starlight Instruments FeatherTouch Micro for SCT with MicroTouch unipolar motor", MadeBy.Starlight, Mode.None);
-            FocuserTypes.Add(deviceRR);
+            FocuserType deviceSO = new FocuserType("SO", "Microtouch MSM Hi-Speed", 3.5052, "Starlight Instruments MicroTouch MSM unipolar motor in High Speed mode", MadeBy.Starlight, Mode.HiSpeed);
+            FocuserType deviceSP = new FocuserType("SP", "Microtouch MSM Hi-Torque", 3.5052, "Starlight Instruments MicroTouch MSM unipolar motor in High Torque mode", MadeBy.Starlight, Mode.HiTorque);
+            FocuserTypes.Add(deviceSP);
+            FocuserTypes.Add(deviceSO);
+            FocuserType deviceSQ = new FocuserType("SQ", "FeatherTouch Micro for SCT", 0.24, "Starlight Instruments FeatherTouch Micro for SCT with MicroTouch unipolar motor", MadeBy.Starlight, Mode.None);
+            FocuserTypes.Add(deviceSQ);
             // Same 1.06985 step size as the QuickSync entries but a separate designator.
-            FocuserType deviceS = new FocuserType("FE", "FocusBoss II PDMS", 1.06985, "Starlight Instruments Posi-Drive Motor System", MadeBy.Starlight, Mode.None);
-            FocuserTypes.Add(deviceS);
+            FocuserType deviceFE = new FocuserType("FE", "FocusBoss II PDMS", 1.06985, "Starlight Instruments Posi-Drive Motor System", MadeBy.Starlight, Mode.None);
+            FocuserTypes.Add(deviceFE);
             // Radian Telescopes Devices
-            FocuserType deviceN1 = new FocuserType("RA", "Unipolar Focuser Motor", 10, "Unipolar motor (RoboFocus), requires converter.", MadeBy.HubOnly, Mode.None);
-            FocuserType deviceN2 = new FocuserType("RS", "Radian Hi-Speed", 1.3, "Radian Telescopes Focuser in High Speed mode", MadeBy.Radian, Mode.HiSpeed);
-            FocuserType deviceN3 = new FocuserType("RT", "Radian Hi-Torque", 1.3, "Radian Telescopes Focuser in High Torque mode", MadeBy.Radian, Mode.HiTorque);
-            FocuserTypes.Add(deviceN2);
-            FocuserTypes.Add(deviceN3);
-            FocuserTypes.Add(deviceN1);
+            FocuserType deviceRA = new FocuserType("RA", "Unipolar Focuser Motor", 10, "Unipolar motor (RoboFocus), requires converter.", MadeBy.HubOnly, Mode.None);
+            FocuserType deviceRS = new FocuserType("RS", "Radian Hi-Speed", 1.3, "Radian Telescopes Focuser in High Speed mode", MadeBy.Radian, Mode.HiSpeed);
+            FocuserType deviceRT = new FocuserType("RT", "Radian Hi-Torque", 1.3, "Radian Telescopes Focuser in High Torque mode", MadeBy.Radian, Mode.HiTorque);
+            FocuserTypes.Add(deviceRS);
+            FocuserTypes.Add(deviceRT);
+            FocuserTypes.Add(deviceRA);
             // Televue
             FocuserType televue = new FocuserType("TA", "Televue Focuser", 1.2000156, "Televue Focuser with TVR retrofit and Micro-Touch unipolar motor", MadeBy.HubOnly, Mode.None);
             FocuserTypes.Add(televue);
@@ -102,8 +102,8 @@ namespace TorriTor
             Focusers.Add(new SelectableFocuser(deviceNone.LongDescription, deviceNone, new List<FocuserType>() { deviceNone }, "No motor configuration, the controller will not allow this device to move."));
             // Pairs the Hi-Torque and Hi-Speed designators so one choice covers both modes of the
             // motor.
-            Focusers.Add(new SelectableFocuser("DirectSync / Posi-Drive motor.", deviceH, new List<FocuserType>() { deviceH, deviceI }, "Works with Jalrobex DirectSync and Starlight PDMS motors."));
-            Focusers.Add(new SelectableFocuser("QuickSync / HSM motor.", deviceF, new List<FocuserType>() { deviceF, deviceG }, "Works with Jalrobex QuickSync and Starlight motors."));
+            Focusers.Add(new SelectableFocuser("DirectSync / Posi-Drive motor.", deviceFD, new List<FocuserType>() { deviceFD, deviceFF }, "Works with Jalrobex DirectSync and Starlight PDMS motors."));
+            Focusers.Add(new SelectableFocuser("QuickSync / HSM motor.", deviceFA, new List<FocuserType>() { deviceFA, deviceFB }, "Works with Jalrobex QuickSync and Starlight motors."));
             Focusers.Add(new SelectableFocuser("Fast Focus for C11 / C14", deviceODLynx, new List<FocuserType>() { deviceODLynx }, ""));
             Focusers.Add(new SelectableFocuser("TCF-Leo low profile focuser.", deviceOJLynx, new List<FocuserType>() { deviceOJLynx, deviceOILynx }, ""));
             Focusers.Add(new SelectableFocuser("Sagitta OAG focuser motor", deviceOKLynx, new List<FocuserType>() { deviceOKLynx }, ""));
@@ -112,9 +112,9 @@ namespace TorriTor
             // one.
             Focusers.Add(new SelectableFocuser(deviceOALynx.Description, deviceOALynx, new List<FocuserType>() { deviceOALynx }, ""));
             Focusers.Add(new SelectableFocuser(deviceOBLynx.Description, deviceOBLynx, new List<FocuserType>() { deviceOBLynx }, ""));
-            Focusers.Add(new SelectableFocuser("FeatherTouch Microtouch MSM", deviceK, new List<FocuserType>() { deviceK, deviceJ }, ""));
-            Focusers.Add(new SelectableFocuser(deviceN1.LongDescription, deviceN1, new List<FocuserType>() { deviceN1 }, ""));
-            Focusers.Add(new SelectableFocuser("Radian Telescopes Focuser", deviceN3, new List<FocuserType>() { deviceN3, deviceN2 }, ""));
+            Focusers.Add(new SelectableFocuser("FeatherTouch Microtouch MSM", deviceSP, new List<FocuserType>() { deviceSP, deviceSO }, ""));
+            Focusers.Add(new SelectableFocuser(deviceRA.LongDescription, deviceRA, new List<FocuserType>() { deviceRA }, ""));
+            Focusers.Add(new SelectableFocuser("Radian Telescopes Focuser", deviceRT, new List<FocuserType>() { deviceRT, deviceRS }, ""));
         }
 
         /// <summary>

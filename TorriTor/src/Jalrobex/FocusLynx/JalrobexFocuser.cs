@@ -86,9 +86,9 @@ namespace Jalrobex.FocusLynx
         {
             // Removing any old entry first keeps each key unique, so First in GetSetting finds the
             // latest value.
-            if (SettingsData.Any((SettingsPair o) => o.Key == key))
+            if (SettingsData.Any(o => o.Key == key))
             {
-                SettingsData.RemoveAll((SettingsPair o) => o.Key == key);
+                SettingsData.RemoveAll(o => o.Key == key);
             }
             SettingsData.Add(new SettingsPair(key, value));
             Save();
@@ -96,9 +96,9 @@ namespace Jalrobex.FocusLynx
 
         public string GetSetting(string key)
         {
-            if (SettingsData.Any((SettingsPair o) => o.Key == key))
+            if (SettingsData.Any(o => o.Key == key))
             {
-                return SettingsData.First((SettingsPair o) => o.Key == key).Value;
+                return SettingsData.First(o => o.Key == key).Value;
             }
 
             return null;
@@ -109,9 +109,9 @@ namespace Jalrobex.FocusLynx
         /// </summary>
         public string GetSetting(string key, string value)
         {
-            if (SettingsData.Any((SettingsPair o) => o.Key == key))
+            if (SettingsData.Any(o => o.Key == key))
             {
-                return SettingsData.First((SettingsPair o) => o.Key == key).Value;
+                return SettingsData.First(o => o.Key == key).Value;
             }
             else
             {

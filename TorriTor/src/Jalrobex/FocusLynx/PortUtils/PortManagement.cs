@@ -65,11 +65,11 @@ namespace Jalrobex.FocusLynx.PortUtils
             var returnList = new List<PortData>();
             foreach (var port in SerialCommunicatorAsync.AvailibleConnectionStrings)
             {
-                if (FTDI_Devs.Any((Tuple<string, string> p) => p.Item2 == port))
+                if (FTDI_Devs.Any(p => p.Item2 == port))
                 {
                     // An FTDI DeviceID containing "+OP" marks an FTDI serial number starting with
                     // OP, which is labelled Jalrobex Serial.
-                    if (FTDI_Devs.First((Tuple<string, string> p) => p.Item2 == port).Item1.Contains("+OP"))
+                    if (FTDI_Devs.First(p => p.Item2 == port).Item1.Contains("+OP"))
                     {
                         returnList.Add(new PortData(port + $" (Jalrobex Serial)", port));
                     }
@@ -79,7 +79,7 @@ namespace Jalrobex.FocusLynx.PortUtils
                     }
 
                 }
-                else if (ThirdLynx_devs.Any((Tuple<string, string> p) => p.Item2 == port))
+                else if (ThirdLynx_devs.Any(p => p.Item2 == port))
                 {
                     returnList.Add(new PortData(port + " (ThirdLynx)", port));
                 }

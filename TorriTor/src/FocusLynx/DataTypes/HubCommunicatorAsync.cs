@@ -252,8 +252,7 @@ namespace FocusLynx.DataTypes
 
                 return;
             }
-            var t = new ThreadStart(DeviceCommunicationThreadWorker);
-            receiveThread = new Thread(t) { IsBackground = true };
+            receiveThread = new Thread(DeviceCommunicationThreadWorker) { IsBackground = true };
             receiveThread.Start();
 
             refreshTimer.Interval = MIN_MS_BETWEEN_CMDS;

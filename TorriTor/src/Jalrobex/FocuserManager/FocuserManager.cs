@@ -225,7 +225,7 @@ namespace Jalrobex.FocuserManager
         #region PRIVATE MEMBERS
 
         private const String datapath = "/Jalrobex/FocuserData/";
-        private static readonly String dataPath = SettingsPaths.ApplicationDataPath + "/Jalrobex/FocuserData/";
+        private static readonly String dataPath = SettingsPaths.ApplicationDataPath + datapath;
         internal const String instanceDataFileName = "HubInstanceData.xml";
         internal const String FocuserData = "Focusers.xml";
 

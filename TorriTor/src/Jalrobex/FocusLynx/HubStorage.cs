@@ -13,7 +13,7 @@ namespace Jalrobex.FocusLynx
     /// </summary>
     internal class HubStorage
     {
-        private static readonly string dataPath = SettingsPaths.ApplicationDataPath + @"/Jalrobex/FocuserData/";
+        private static readonly string dataPath = SettingsPaths.ApplicationDataPath + datapath;
         private const string datapath = @"/Jalrobex/FocuserData/";
         internal const string instanceDataFileName = "HubInstanceData.xml";
 
@@ -172,7 +172,7 @@ namespace Jalrobex.FocusLynx
                     // A hub that fails to build is logged and skipped; its ID stays in KeysCache
                     // and is saved again.
                     SaveInstances();
-                    Logging.Logger.LogMessage($"Failed to load driver: {key}", LogEventLevel.ERROR);
+                    Logging.Logger.LogMessage($"Failed to load driver: {key}", LogEventLevel.Error);
                     Logging.Logger.LogMessage(ex);
                 }
             }

@@ -40,7 +40,7 @@ namespace TorriTor
 				ReceiveTimeout = 0
 			};
 			this.Logger.LogMessage("Attempting to endpoint: IP Address: " + EthernetEndPoint.Address?.ToString() + " and port: " + EthernetEndPoint.Port.ToString(), LogEventLevel.Verbose);
-			this.mySocket.BeginConnect(this.EthernetEndPoint, new AsyncCallback(ConnectCallback), new object());
+			this.mySocket.BeginConnect(this.EthernetEndPoint, ConnectCallback, new object());
 			// LocalEndPoint can still be unbound right after BeginConnect, so it is logged as it is.
 			this.Logger.LogMessage("Attempting to connect from: " + this.mySocket.LocalEndPoint, LogEventLevel.Verbose);
 

@@ -455,7 +455,8 @@ namespace FocusLynx.Alpaca.Pages
         }
 
         /// <summary>
-        /// All three flags below are true when the button should be disabled. Hub.HubController is only read while the hub is connected.
+        /// All three flags below are true when the button should be disabled. Hub.HubController is
+        /// only read while the hub is connected.
         /// </summary>
         public bool DisableWiredConfig
         {
